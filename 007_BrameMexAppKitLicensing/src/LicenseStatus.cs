@@ -1,0 +1,3 @@
+namespace BrameMex.AppKit.Licensing;
+
+public sealed record LicenseStatus(string Status, string Tier, string SupporterUntil);
