@@ -268,11 +268,11 @@ public sealed class FirstStartWindow : Window
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
-        var label = Text(row.Label, row.State == FirstStartState.Pending ? "Ink2" : "Ink");
+        var label = Text(row.Label, row.State == FirstStartState.Waiting ? "Ink2" : "Ink");
         grid.Children.Add(label);
 
         var state = Text(row.StateText, row.State == FirstStartState.Failed ? "Ink" : "Ink2");
-        state.FontWeight = row.State is FirstStartState.Failed or FirstStartState.NeedsYou ? FontWeights.SemiBold : FontWeights.Normal;
+        state.FontWeight = row.State is FirstStartState.Failed ? FontWeights.SemiBold : FontWeights.Normal;
         state.Margin = new Thickness(12, 0, 0, 0);
         Grid.SetColumn(state, 1);
         grid.Children.Add(state);
@@ -281,7 +281,7 @@ public sealed class FirstStartWindow : Window
         stack.Children.Add(grid);
         // A progress bar appears only for a working row that reports a fraction. The fraction is
         // scaled from 0 to 1 up to 0 to 100, so 0.35 shows as 35.
-        if (row.State == FirstStartState.Working && row.Fraction is { } fraction)
+        if (row.State == FirstStartState.Running && row.Fraction is { } fraction)
         {
             stack.Children.Add(new ProgressBar
             {

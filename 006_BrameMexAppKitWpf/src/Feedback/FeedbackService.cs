@@ -31,8 +31,8 @@ public sealed class FeedbackService
         Outbox = new FeedbackOutbox();
         SentLog = new FeedbackSentLog();
         Tickets = new FeedbackTickets(Client);
-        // Test copies and the test environment get the install count switched on; the handler
-        // below checks in again whenever the answer changes.
+        // Test copies and the test environment get the install count switched off (a test data
+        // folder keeps it on); the handler below checks in again whenever the answer changes.
         InstallCount.Enable(TestWindows.TestCopy || options.Environment == "test");
         InstallCount.Changed += () => _ = InstallCheckIn.Run(Client, Log);
     }
