@@ -357,7 +357,7 @@ public sealed partial class LicenseManager : IDisposable
         // e-mail address.
         if (mine.License is { } mi && kept.License!.LicenseId != mi.LicenseId && !string.Equals(kept.License.Email, mi.Email, StringComparison.OrdinalIgnoreCase))
         {
-            throw new LicenseException("bad_reply", "The site answered with somebody else's license.", retryable: false);
+            throw new LicenseException("bad_reply", "The site answered with somebody else's license.");
         }
         _ = Accept(served, "refreshed");
         return true;

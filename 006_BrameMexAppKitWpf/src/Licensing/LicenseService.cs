@@ -322,7 +322,7 @@ public sealed class LicenseService : IFeedbackGate, IDisposable
             ["problem"] = state.Problem,
             ["title"] = state.TitleText,
             ["about"] = state.AboutText,
-            ["feedbackFull"] = state.Allows(LicenseFeature.FullFeedback),
+            ["feedbackFull"] = state.Allows(LicenseFeature.FeedbackFull),
             ["server"] = Manager.Client.Server.AbsoluteUri,
             ["testServer"] = LicensePaths.IsTestServer,
             ["devSwitch"] = LicensePaths.DevelopmentAllowed,
@@ -364,9 +364,7 @@ public sealed class LicenseService : IFeedbackGate, IDisposable
                 var result = Describe();
                 try
                 {
-                    // allowOlder lets a diagnostic load replace the current license with an older
-                    // file.
-                    await Manager.LoadFile(arg.Trim('"'), allowOlder: true);
+                    await Manager.LoadFile(arg.Trim('"'));
                     result = Describe();
                     result["loaded"] = true;
                 }

@@ -15,7 +15,7 @@ public partial class LockedFeatureWindow : Window
 	private string _what = "feature";
 
 	/// <summary>
-	/// The window closes itself when the license changes to one that allows UpdateChecks. It
+	/// The window closes itself when the license changes to one that allows FeedbackFull. It
 	/// unsubscribes on Closed, so the service does not keep a reference to a closed window.
 	/// </summary>
 	public LockedFeatureWindow(LicenseService service, string what)
@@ -30,7 +30,7 @@ public partial class LockedFeatureWindow : Window
 		_changed = (_, _) =>
 		{
 			// Registered while the window was open: close it.
-			if (_svc.State.Allows(LicenseFeature.UpdateChecks)) Close();
+			if (_svc.State.Allows(LicenseFeature.FeedbackFull)) Close();
 		};
 		_svc.Changed += _changed;
 		Closed += (_, _) => _svc.Changed -= _changed;
