@@ -584,39 +584,43 @@ public sealed class AccountMonitor
     private AccountSnapshot Snapshot(DateTime now)
     {
         var (up, down) = Speeds(now);
-        var s = new AccountSnapshot { Account = Account, At = now };
-        s.Pid = Process?.Pid ?? 0;
-        s.Running = Process is not null;
-        s.Started = Process?.Started;
-        s.CpuPercent = Process?.CpuPercent ?? 0;
-        s.Memory = Process?.Memory ?? 0;
-        s.UpSpeed = up;
-        s.DownSpeed = down;
-        s.UpGraph = (double[])_upSec.Clone();
-        s.DownGraph = (double[])_downSec.Clone();
+        var s = new AccountSnapshot
+        {
+            Account = Account,
+            At = now,
+            Pid = Process?.Pid ?? 0,
+            Running = Process is not null,
+            Started = Process?.Started,
+            CpuPercent = Process?.CpuPercent ?? 0,
+            Memory = Process?.Memory ?? 0,
+            UpSpeed = up,
+            DownSpeed = down,
+            UpGraph = (double[])_upSec.Clone(),
+            DownGraph = (double[])_downSec.Clone(),
         // Transfers with neither a name nor a path are hidden. Active ones come first, then the
         // most recent, up to 300.
-        s.Transfers = [.. _transfers.Values.Where(t => t.Name.Length > 0 || t.Path.Length > 0)
+            Transfers = [.. _transfers.Values.Where(t => t.Name.Length > 0 || t.Path.Length > 0)
             .OrderBy(t => t.State switch { TransferState.Moving => 0, TransferState.CannotSync => 1, TransferState.Waiting => 2, TransferState.InUse => 3, TransferState.Queued => 4, TransferState.Failed => 5, _ => 6 })
-            .ThenByDescending(t => t.Last).Take(300).Select(t => t.Copy())];
-        s.Problems = [.. _problems.Values.OrderByDescending(p => p.CannotSync).ThenByDescending(p => p.Last).Take(200).Select(p => p.Copy())];
-        s.Feed = [.. _feed.Take(200)];
-        s.FeedCount = _feedCount;
-        s.ThrottledUntil = _throttledUntil;
-        s.ThrottleReason = _throttledUntil is null ? "" : _throttleReason;
-        s.LastProgress = LastProgress;
-        s.LastLogEntry = _tail.LastEntry;
-        s.LogFound = _tail.Found;
-        s.NamesReadable = _cipher.HasKey;
-        s.Diagnostics = _diag;
-        s.CountsSince = _since;
-        s.UploadedToday = _upToday;
-        s.DownloadedToday = _downToday;
-        s.BytesUpToday = _upBytes;
-        s.BytesDownToday = _downBytes;
+            .ThenByDescending(t => t.Last).Take(300).Select(t => t.Copy())],
+            Problems = [.. _problems.Values.OrderByDescending(p => p.CannotSync).ThenByDescending(p => p.Last).Take(200).Select(p => p.Copy())],
+            Feed = [.. _feed.Take(200)],
+            FeedCount = _feedCount,
+            ThrottledUntil = _throttledUntil,
+            ThrottleReason = _throttledUntil is null ? "" : _throttleReason,
+            LastProgress = LastProgress,
+            LastLogEntry = _tail.LastEntry,
+            LogFound = _tail.Found,
+            NamesReadable = _cipher.HasKey,
+            Diagnostics = _diag,
+            CountsSince = _since,
+            UploadedToday = _upToday,
+            DownloadedToday = _downToday,
+            BytesUpToday = _upBytes,
+            BytesDownToday = _downBytes,
         // An activity older than six minutes is shown as nothing rather than as stale.
-        s.Activity = now - _activityAt < TimeSpan.FromMinutes(6) ? _activity : "";
-        s.LocalChangesLeft = _localChanges;
+            Activity = now - _activityAt < TimeSpan.FromMinutes(6) ? _activity : "",
+            LocalChangesLeft = _localChanges,
+        };
         return s;
     }
 

@@ -1,8 +1,3 @@
-using BrameMex.OneDriveWatchdog.Engine.Logging;
-using BrameMex.OneDriveWatchdog.Engine.OneDrive;
-using BrameMex.OneDriveWatchdog.Engine.Platform;
-using BrameMex.OneDriveWatchdog.Engine.State;
-using BrameMex.OneDriveWatchdog.Engine.Throttle;
 using System.Diagnostics;
 
 namespace BrameMex.OneDriveWatchdog.Engine;

@@ -121,7 +121,7 @@ public sealed class MonitorService : IDisposable
     /// Runs one fix at a time, whatever asks for it.
     /// </summary>
     public async Task<(bool ok, string message)> Fix(string what, string why,
-        Func<Action<string>, Task<(bool ok, string message)>> work, bool byItself)
+        Func<Action<string>, Task<(bool ok, string message)>> work, bool byItself = false)
     {
         // The check and the set are two separate steps, and the flag is volatile without a lock.
         // Only one fix should run at a time, so the background loop and a caller should not both

@@ -125,7 +125,7 @@ public static class WhoHasIt
     }
 
     /// <summary>The processes holding the file, with how each one names itself. Empty when the query fails or names nothing.</summary>
-    public static List<(int pid, string app)> Find(string path)
+    public static List<(int Pid, string Name)> Find(string path)
     {
         var found = new List<(int, string)>();
         // Each query runs in its own session, which the finally block always ends, even on an

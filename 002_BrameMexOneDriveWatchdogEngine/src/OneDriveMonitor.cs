@@ -68,7 +68,7 @@ namespace BrameMex.OneDriveWatchdog.Engine
             string pending = Pending(moving.Count, queued.Count + waiting.Count, d);
 
             if (throttled)
-                return new(HealthState.Throttled, "The server told OneDrive to wait",
+                return new(HealthState.Slowed, "The server told OneDrive to wait",
                     $"Microsoft is limiting this account until {s.ThrottledUntil:h:mm:ss tt}. {pending}OneDrive goes on by itself; a restart would not help");
 
             // Speeds of one or less are treated as no traffic, so a single stray byte per second
@@ -140,7 +140,7 @@ namespace BrameMex.OneDriveWatchdog.Engine
         /// Why automatic action will not be taken, or <paramref name="busy"/> when nothing else
         /// holds it back.
         /// </summary>
-        public static string WhyNot(HealthReport h, MonitorSettings s, DateTime now, string busy)
+        public static string? WhyNot(HealthReport h, MonitorSettings s, DateTime now, string? busy)
         {
             if (h.State != HealthState.Stuck || !h.RestartHelps)
                 return "not stuck";

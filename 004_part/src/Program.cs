@@ -165,7 +165,7 @@ internal class Program
         // main folder of each selected account are scanned.
         var wanted = args.Where(a => !a.StartsWith('-')).Skip(1).ToList();
         if (wanted.Count == 0)
-          wanted = all.SelectMany(a => SyncDb.Mounts(a).Select(m => m.Folder).Append(a.Folder)).ToList();
+          wanted = all.SelectMany(a => SyncDb.Mounts(a).Select(m => m.Path).Append(a.Folder)).ToList();
         var stoppedAt = DateTime.Now;
         long progress = 0;
         // The callback keeps only the latest item count for the summary. It is written to stderr
@@ -179,8 +179,8 @@ internal class Program
       case "who":
         // who, link and removelink take the last argument as the path, so the path must come after
         // any options.
-        foreach (var (pid, path) in WhoHasIt.Find(args.Last()))
-          Console.WriteLine($"{pid}  {path}");
+        foreach (var (pid, name) in WhoHasIt.Find(args.Last()))
+          Console.WriteLine($"{pid}  {name}");
         return 0;
 
       case "link":
