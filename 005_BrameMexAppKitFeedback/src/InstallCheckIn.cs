@@ -36,7 +36,7 @@ public static class InstallCheckIn
                 }
                 var (os, arch, ite) = InstallCount.System();
                 await client.CheckIn(InstallCount.InstallId, os, arch, ite,
-                    unpublished: false, ct);
+                    forget: false, ct);
                 // The check-in is recorded only after the server call succeeded, so a failure is
                 // tried again at the next start.
                 InstallCount.NoteCheckIn(id, client.Program.Version);
@@ -47,7 +47,7 @@ public static class InstallCheckIn
                 if (last is not null) {
                     var (os, arch, ite) = InstallCount.System();
                     await client.CheckIn(InstallCount.InstallId, os, arch, ite,
-                        unpublished: true, ct);
+                        forget: true, ct);
                     InstallCount.NoteCheckIn(id, null);
                     LastResult = "count removed";
                 } else LastResult = "not counted";

@@ -12,9 +12,9 @@ public sealed record OutboxItem(string Id, string Server, string Kind, string Ti
 public sealed class OutboxRound
 {
     /// <summary>
-    /// Each entry pairs the outbox Id with the server's feedback id and the submit result.
+    /// Each entry pairs the outbox Id with the report's title and the submit result.
     /// </summary>
-    public List<(string Id, string FeedbackId, SubmitResult Result)> Sent { get; } = new();
+    public List<(string Id, string Title, SubmitResult Result)> Sent { get; } = new();
     public int Busy { get; set; }
     public int Held { get; set; }
     public int OtherServer { get; set; }
