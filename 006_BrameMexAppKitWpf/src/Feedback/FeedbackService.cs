@@ -246,7 +246,7 @@ public sealed class FeedbackService
     /// </summary>
     public Window CreateForSnapshot(string what)
     {
-        var w = what switch
+        Window w = what switch
         {
             "feedback" or "preview" => FeedbackWindow.Sample(this, preview: what == "preview"),
             "mine" => new MyFeedbackWindow(this),
