@@ -34,7 +34,7 @@ public static class Brushes2
 
     public static Brush For(FeedLevel l) => l switch
     {
-        FeedLevel.Ok => Ok,
+        FeedLevel.Good => Ok,
         FeedLevel.Warn => Warn,
         FeedLevel.Bad => Bad,
         _ => Ink,

@@ -122,7 +122,8 @@ public sealed class MainViewModel : ObservableObject
         CanFix = !_host.Monitor.Fixing;
 
         // Now is looked up by the selected id on every call. A selected account with no snapshot
-        // this tick gives null.
+        // this tick gives null. Now is computed, so its change is raised here for the headline bound to it.
+        Raise(nameof(Now));
         var n = Now;
         if (n is null)
         {
@@ -146,7 +147,7 @@ public sealed class MainViewModel : ObservableObject
         VerdictBrush = Brushes2.For(h.State);
         VerdictHeadline = h.Headline;
         VerdictDetail = h.Detail;
-        ShowStartButton = h.State == HealthState.Stopped;
+        ShowStartButton = h.State == HealthState.NotRunning;
         ShowRestartButton = h.State == HealthState.Stuck;
         ShowAttentionButton = n.Problems.Any(p => p.CannotSync);
 
@@ -170,7 +171,7 @@ public sealed class MainViewModel : ObservableObject
         // Stale counts are dropped rather than shown as current.
         var d = n.Diagnostics is { } dd && dd.IsFresh(n.At) ? dd : null;
         var moving = n.Transfers.Count(t => t.State == TransferState.Moving);
-        var queued = n.Transfers.Count(t => t.State is TransferState.Queued or TransferState.Retrying);
+        var queued = n.Transfers.Count(t => t.State is TransferState.Queued or TransferState.Waiting);
 
         var f = new List<FactVm>
         {
@@ -244,7 +245,7 @@ public sealed class MainViewModel : ObservableObject
         // Finished transfers stay listed for 8 seconds after their last change, and at most 200
         // rows are kept.
         var list = n.Transfers
-            .Where(t => t.State != TransferState.Finished || n.At - t.Last < TimeSpan.FromSeconds(8))
+            .Where(t => t.State != TransferState.Done || n.At - t.Last < TimeSpan.FromSeconds(8))
             .Take(200)
             .ToList();
 
@@ -278,7 +279,7 @@ public sealed class MainViewModel : ObservableObject
             }
         }
 
-        var n2 = list.Count(t => t.State != TransferState.Finished);
+        var n2 = list.Count(t => t.State != TransferState.Done);
         // When the 200-row cap is reached, the title says "the first 200" instead of a count.
         TransfersTitle = n2 == 0 ? "Files on their way" : $"Files on their way ({(list.Count >= 200 ? "the first 200" : n2.ToString("N0"))})";
         TransfersEmpty = list.Count > 0 ? "" : n.Running ? "Nothing is waiting to move" : "OneDrive is not running";
@@ -399,7 +400,7 @@ public sealed class MainViewModel : ObservableObject
                 {
                     // If the mounts cannot be read, the scan still covers the account's main
                     // folder.
-                    try { return SyncDb.Mounts(a).Select(m => m.path).Append(a.Folder); }
+                    try { return SyncDb.Mounts(a).Select(m => m.Path).Append(a.Folder); }
                     catch { return new[] { a.Folder }; }
                 }).ToList();
                 // Progress reports are limited to one every 400 ms, and they are posted to the UI
@@ -488,7 +489,7 @@ public sealed class MainViewModel : ObservableObject
                     FilesText = Files.Count == 0 ? (problemsOnly ? "No file has a problem" : "No file found")
                               : Files.Count >= 1000 ? "The first 1,000 files" : Words.Count(Files.Count, "file", "files");
                     break;
-                case "storage":
+                case "libraries":
                 case "treemap":
                 {
                     var libs = await Task.Run(() => SyncDb.Libraries(a));

@@ -24,7 +24,7 @@ public partial class MainWindow : Window
         InitializeComponent();
         this.DataContext = Vm;
         Title = $"OneDrive Watchdog by BrameMex {MonitorInfo.Full}";
-        SourceInitialized += (_, _) => DarkTitleBar.Apply(this);
+        SourceInitialized += (_, _) => AppKit.Wpf.Feedback.FeedbackTheme.ColourTitleBar(this);
 
         host.Feedback.AttachMenu(FeedbackMenu, FeedbackMineItem);
         Vm.Ticked += s => Graph.Show(s.UpGraph, s.DownGraph);

@@ -214,12 +214,12 @@ public sealed class AppHost : IDisposable
 
     private static int Rank(HealthState s) => s switch
     {
-        HealthState.Error => 6,
-        HealthState.Blocked => 5,
-        HealthState.Paused => 4,
-        HealthState.Attention => 3,
-        HealthState.Syncing => 2,
-        HealthState.Settling => 1,
+        HealthState.Stuck => 6,
+        HealthState.NotRunning => 5,
+        HealthState.NeedsAttention => 4,
+        HealthState.Slowed => 3,
+        HealthState.Working => 2,
+        HealthState.UpToDate => 1,
         _ => 0,
     };
 
@@ -237,8 +237,8 @@ public sealed class AppHost : IDisposable
             {
                 _lastStates[snap.Account.Id] = snap.Health.State;
                 AppLog.Write(snap.Account.Id + ": " + snap.Health.State + ": " + snap.Health.Headline + ". " + snap.Health.Detail);
-                // Only a change into Error gives a notice; staying in Error does not repeat it.
-                if (snap.Health.State == HealthState.Error) Notify(snap.Health.Headline, snap.Account.Title + ": " + snap.Health.Detail);
+                // Only a change into Stuck gives a notice; staying in Stuck does not repeat it.
+                if (snap.Health.State == HealthState.Stuck) Notify(snap.Health.Headline, snap.Account.Title + ": " + snap.Health.Detail);
             }
         }
         _tray?.Update();
@@ -263,8 +263,8 @@ public sealed class AppHost : IDisposable
         try
         {
             if (Feedback.Outbox.Count(Feedback.Client.ServerKey) > 0)
-                await Feedback.SendOutbox(auto: false);
-            await Feedback.CheckTickets(auto: false);
+                await Feedback.SendOutbox(includeHeld: false);
+            await Feedback.CheckTickets(full: false);
             await AppKit.Feedback.InstallCheckIn.Run(Feedback.Client, AppLog.Write);
         }
         catch (Exception ex)

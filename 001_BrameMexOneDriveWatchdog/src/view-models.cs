@@ -69,32 +69,32 @@ public sealed class TransferVm : ObservableObject
     public TransferVm Show(Transfer t, DateTime now)
     {
         Path = t.Path;
-        Arrow = t.Direction == Direction.Upload ? "↑" : "↓";
+        Arrow = t.Direction == Direction.Up ? "↑" : "↓";
         Name = t.Name.Length > 0 ? t.Name : System.IO.Path.GetFileName(t.Path);
         Folder = t.Path.Length > 0 ? System.IO.Path.GetDirectoryName(t.Path) ?? "" : "";
         State = t.State switch
         {
-            TransferState.Transferring => now - t.Last > TimeSpan.FromMinutes(2) ? "No movement for " + Words.Span(now - t.Last)
-                : t.Direction == Direction.Upload ? (t.Size > 0 && t.Done >= t.Size ? "Finishing on the server" : "Uploading")
+            TransferState.Moving => now - t.Last > TimeSpan.FromMinutes(2) ? "No movement for " + Words.Span(now - t.Last)
+                : t.Direction == Direction.Up ? (t.Size > 0 && t.Done >= t.Size ? "Finishing on the server" : "Uploading")
                 : "Downloading",
-            TransferState.Queued => "Waits: " + t.Note,
-            TransferState.Stopped => "Cannot sync: " + t.Note,
-            TransferState.Line => "In line",
-            TransferState.Locked => "In use",
-            TransferState.Declined => "Did not go through; OneDrive tries again",
+            TransferState.Waiting => "Waits: " + t.Note,
+            TransferState.CannotSync => "Cannot sync: " + t.Note,
+            TransferState.Queued => "In line",
+            TransferState.InUse => "In use",
+            TransferState.Failed => "Did not go through; OneDrive tries again",
             _ => "Done",
         };
         Size = t.Size > 0 ? Words.Bytes(t.Size) : "";
         // A speed older than 30 seconds is hidden rather than shown as current.
-        Speed = t.State == TransferState.Transferring && t.Speed > 0 && now - t.Last < TimeSpan.FromSeconds(30)
+        Speed = t.State == TransferState.Moving && t.Speed > 0 && now - t.Last < TimeSpan.FromSeconds(30)
             ? Words.Speed(t.Speed) : "";
-        HasPercent = (t.State is TransferState.Transferring or TransferState.Queued) && t.Size > 0 && t.Done > 0;
+        HasPercent = (t.State is TransferState.Moving or TransferState.Waiting) && t.Size > 0 && t.Done > 0;
         // Capped at 100, so Done beyond Size shows 100%; with no size it stays 0.
         Percent = t.Size > 0 ? Math.Min(100, 100.0 * t.Done / t.Size) : 0;
         // With no known size, a running transfer shows the bytes moved so far instead of a
         // percent.
         PercentText = HasPercent ? Percent.ToString("0") + "%"
-            : t.State == TransferState.Transferring && t.Done > 0 ? Words.Bytes(t.Done) : "";
+            : t.State == TransferState.Moving && t.Done > 0 ? Words.Bytes(t.Done) : "";
         return this;
     }
 }

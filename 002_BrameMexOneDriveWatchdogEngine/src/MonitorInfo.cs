@@ -23,6 +23,15 @@ public static class MonitorInfo
     public static string Full =>
         typeof(MonitorInfo).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion ?? "";
 
+    /// <summary>The version as major.minor.patch, the form updates and the notes of what is new compare.</summary>
+    public static string Version => typeof(MonitorInfo).Assembly.GetName().Version?.ToString(3) ?? "0.0.0";
+
+    /// <summary>What the build adds after the version (the source revision), or empty.</summary>
+    public static string BuildStamp => Full.Contains('+') ? Full[(Full.IndexOf('+') + 1)..] : "";
+
+    /// <summary>Where installed copies look for updates.</summary>
+    public const string UpdateFeed = "https://www.bramemex.org/apps/onedrive-watchdog/updates";
+
     public static string SettingsPath => Path.Combine(Home, "settings.json");
 
     /// <summary>The program's own folder: settings and the log folder.</summary>

@@ -15,6 +15,10 @@ public sealed class OneDriveAccount
     public string SettingsDir { get; init; } = "";
     public string SyncDb { get; init; } = "";
     public string UxDb { get; init; } = "";
+    /// <summary>The address the account signs in with; empty when OneDrive does not say.</summary>
+    public string Email { get; init; } = "";
+    /// <summary>A work or school account (OneDrive for Business).</summary>
+    public bool IsBusiness { get; init; }
 
     /// <summary>
     /// Every account that has a synced folder. In test mode they are read from account.json files
@@ -38,7 +42,8 @@ public sealed class OneDriveAccount
                     using var doc = JsonDocument.Parse(File.ReadAllText(file));
                     string Value(string name) => doc.RootElement.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
                     if (Value("UserFolder") is { Length: > 0 } folder)
-                        list.Add(Make(root, Path.GetFileName(dir), folder, Value("DisplayName")));
+                        list.Add(Make(root, Path.GetFileName(dir), folder, Value("DisplayName"), Value("UserEmail"),
+                            doc.RootElement.TryGetProperty("Business", out var b) && b.ValueKind == JsonValueKind.Number && b.GetDouble() != 0));
                 }
                 catch (Exception ex) when (ex is IOException or JsonException) { AppLog.Write("account " + file + ": " + ex.Message); }
             }
@@ -51,12 +56,13 @@ public sealed class OneDriveAccount
         {
             using RegistryKey? key = accounts.OpenSubKey(id);
             if (key?.GetValue("UserFolder") is string { Length: > 0 } folder)
-                list.Add(Make(root, id, folder, key.GetValue("DisplayName") as string ?? ""));
+                list.Add(Make(root, id, folder, key.GetValue("DisplayName") as string ?? "", key.GetValue("UserEmail") as string ?? "",
+                    key.GetValue("Business") is int business && business != 0));
         }
         return list;
     }
 
-    private static OneDriveAccount Make(string root, string id, string folder, string title)
+    private static OneDriveAccount Make(string root, string id, string folder, string title, string email, bool business)
     {
         string settings = Path.Combine(root, "settings", id);
         return new OneDriveAccount
@@ -68,6 +74,8 @@ public sealed class OneDriveAccount
             SettingsDir = settings,
             SyncDb = Path.Combine(settings, "SyncEngineDatabase.db"),
             UxDb = Path.Combine(settings, "UxDatabase.db"),
+            Email = email,
+            IsBusiness = business,
         };
     }
 }

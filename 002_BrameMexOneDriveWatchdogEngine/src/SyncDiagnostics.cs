@@ -16,6 +16,10 @@ public sealed class SyncDiagnostics
     public long BytesLeft { get; init; }
     /// <summary>OneDrive's estimate of the time left, in seconds.</summary>
     public long EstSeconds { get; init; }
+    /// <summary>How many files OneDrive keeps track of.</summary>
+    public long Files { get; init; }
+    /// <summary>OneDrive's own version; empty when the file does not say.</summary>
+    public string ClientVersion { get; init; } = "";
 
     /// <summary>OneDrive rewrites the file every few seconds, so anything two minutes old no longer describes now.</summary>
     public bool IsFresh(DateTime now) => now - At < TimeSpan.FromMinutes(2);
@@ -51,6 +55,8 @@ public sealed class SyncDiagnostics
             BytesDownloaded = N("BytesDownloaded"),
             BytesLeft = N("BytesToUpload") + N("BytesToDownload"),
             EstSeconds = N("EstTimeRemainingInSec"),
+            Files = N("FileCount"),
+            ClientVersion = values.GetValueOrDefault("ClientVersion") ?? "",
         };
     }
 }

@@ -189,8 +189,10 @@ public static class OneDriveStandIn
         var uploaded = Rows(sync, "SELECT ifnull(sum(sizeInBytes),0) FROM od_ServiceOperationHistory WHERE resultCode<400").Select(r => r.GetInt64(0)).First() + openSent;
         var left = open == null ? 0 : open.Size - openSent;
         var rate = moved * 1000.0 / (log.Count * Step);
+        var known = Rows(sync, "SELECT count(*) FROM od_ClientFile_Records").Select(r => r.GetInt64(0)).First();
         var diag = Path.Combine(logs, "SyncDiagnostics.log");
-        File.WriteAllText(diag + ".tmp", $"Diagnostic Report\nUtcNow = {now:o}\nBytesDownloaded = 0\nBytesToDownload = 0\n" +
+        File.WriteAllText(diag + ".tmp", $"Diagnostic Report\nUtcNow = {now:o}\nClientVersion = {typeof(OneDriveStandIn).Assembly.GetName().Version}\n" +
+            $"FileCount = {known}\nBytesDownloaded = 0\nBytesToDownload = 0\n" +
             $"BytesToUpload = {left}\nBytesUploaded = {uploaded}\nEstTimeRemainingInSec = {(rate > 0 ? (long)Math.Ceiling(left / rate) : 0)}\n");
         File.Move(diag + ".tmp", diag, true);
     }

@@ -1,3 +1,4 @@
+using System.IO;
 using System.IO.Pipes;
 using System.Text.Json;
 using BrameMex.OneDriveWatchdog.Engine;
@@ -81,7 +82,7 @@ public sealed class ControlServer : IDisposable
         "updates", "checkupdates", "restartforupdate", "whatsnew",
         "feedback [KIND]", "feedbackstatus", "feedbacksend KIND TITLE",
         "feedbackcheck [full]", "feedbackanswer TICKET TEXT", "feedbackmenu",
-        "link page|privacy", "installcount [yes|no|ask|checkin]",
+        "link page|privacy", "installcount [yes|no|ask|checkin]", "jobfacts [on|off|send]",
         "quiet busy|clear (test copies)", "quit",
     ];
 
@@ -283,7 +284,7 @@ public sealed class ControlServer : IDisposable
                 };
 
             case "feedback" or "feedbackstatus" or "feedbacksend" or "feedbackcheck"
-                or "feedbackanswer" or "installcount":
+                or "feedbackanswer" or "installcount" or "jobfacts":
                 return new { ok = true, result = await _host.Feedback.Remote(cmd, rest) };
 
             // This case applies only when TestMode is set. Otherwise the next case answers with an

@@ -13,7 +13,7 @@ namespace BrameMex.OneDriveWatchdog.Views;
 public sealed class AskWindow : SmallWindow
 {
     /// <summary>Builds the title, the scrolling text and the buttons.</summary>
-    public AskWindow(string title, string text, string yes) : base(title, 520)
+    public AskWindow(string title, string text, string? yes = null) : base(title, 520)
     {
         StackPanel panel = new() { Margin = new Thickness(22, 18, 22, 18) };
         panel.Children.Add(Text(title, 16, "Ink", 0, true));

@@ -36,7 +36,7 @@ public abstract class SmallWindow : Window
         FontSize = 13;
         // The title bar's native handle only exists once the source is initialized, so the dark
         // frame is applied then rather than in the constructor.
-        SourceInitialized += (_, _) => DarkTitleBar.Apply(this);
+        SourceInitialized += (_, _) => BrameMex.AppKit.Wpf.Feedback.FeedbackTheme.ColourTitleBar(this);
         // If the icon cannot be loaded, the window keeps the default one.
         try { Icon = BitmapFrame.Create(new Uri("pack://application:,,,/Assets/OneDriveWatchdog.ico")); } catch (IOException) { } catch (NotSupportedException) { }
     }
