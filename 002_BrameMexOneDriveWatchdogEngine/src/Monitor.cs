@@ -133,10 +133,9 @@ public sealed class AccountSnapshot
    public DateTime? ThrottledUntil { get; init; }
    /// <summary>
    /// The property defaults to an empty array, never null, so the GUI can draw without a null
-   /// check. Values are MB/s, while UpSpeed and DownSpeed are bytes per second. An UpSpeed of
-   /// 12,582,912 plots as 12.
+   /// check. Values are bytes per second, as UpSpeed and DownSpeed are.
    /// </summary>
-   public double[] UpGraph { get; init; } = [];          // up to the last 60 values (MB/s)
+   public double[] UpGraph { get; init; } = [];          // one value a second, the last 600 seconds
    public double[] DownGraph { get; init; } = [];
 
    /// <summary>

@@ -10,10 +10,10 @@ namespace BrameMex.AppKit.Feedback;
 /// service's fixed vocabulary; <see cref="Local"/> marks errors raised here, before any request.</summary>
 public sealed class FeedbackException : Exception
 {
-    public FeedbackException(string code, string message, bool retryable = false, int? httpStatus = null,
+    public FeedbackException(string code, string message, bool local = false, int? httpStatus = null,
         TimeSpan? retryAfter = null, DateTimeOffset? serverTime = null, Exception? inner = null)
         : base(message, inner)
-    { Code = code; Local = retryable; HttpStatus = httpStatus; RetryAfter = retryAfter; ServerTime = serverTime; }
+    { Code = code; Local = local; HttpStatus = httpStatus; RetryAfter = retryAfter; ServerTime = serverTime; }
     public string Code { get; }
     public bool Local { get; }
     public int? HttpStatus { get; }

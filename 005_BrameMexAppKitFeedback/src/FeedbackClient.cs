@@ -425,11 +425,11 @@ public sealed partial class FeedbackClient
         // Null and whitespace-only text both end as empty and are refused before any request.
         text = (text ?? "").Trim();
         if (text.Length == 0)
-            throw new FeedbackException("bad_request", "Write your answer first.", retryable: true);
+            throw new FeedbackException("bad_request", "Write your answer first.", local: true);
         if (text.Length > MaxAnswerChars)
         {
             throw new FeedbackException("too_large",
-                $"An answer can hold at most {MaxAnswerChars:N0} characters; this one has {text.Length:N0}.", retryable: true);
+                $"An answer can hold at most {MaxAnswerChars:N0} characters; this one has {text.Length:N0}.", local: true);
         }
 
         var files = attachments ?? Array.Empty<FeedbackAttachment>();
@@ -455,7 +455,7 @@ public sealed partial class FeedbackClient
         if (bodyLength > limits.MaxBodyBytes)
         {
             throw new FeedbackException("too_large",
-                $"The answer's text comes to {Size(bodyLength)}; at most {Size(limits.MaxBodyBytes)} can be sent.", retryable: true);
+                $"The answer's text comes to {Size(bodyLength)}; at most {Size(limits.MaxBodyBytes)} can be sent.", local: true);
         }
 
         var reply = await SendSigned(HttpMethod.Post, "answer", body, ct, TimeSpan.FromMinutes(3));
@@ -479,16 +479,16 @@ public sealed partial class FeedbackClient
         if (limits.MinClientApi > ClientApi)
         {
             throw new FeedbackException("client_too_old",
-                "This version of the program is too old to send feedback. Update it, then try again.", retryable: true);
+                "This version of the program is too old to send feedback. Update it, then try again.", local: true);
         }
         // An empty kind list means the server names no restriction and every kind passes.
         if (limits.Kinds.Count > 0 && !limits.Kinds.Contains(report.Kind))
         {
             throw new FeedbackException("bad_request",
-                $"The feedback service does not take reports of the kind \"{report.Kind}\".", retryable: true);
+                $"The feedback service does not take reports of the kind \"{report.Kind}\".", local: true);
         }
         if (string.IsNullOrWhiteSpace(report.Title))
-            throw new FeedbackException("bad_request", "Give the report a title.", retryable: true);
+            throw new FeedbackException("bad_request", "Give the report a title.", local: true);
 
         CheckAttachments(report.Attachments, limits);
 
@@ -500,7 +500,7 @@ public sealed partial class FeedbackClient
         if (text > limits.MaxBodyBytes)
         {
             throw new FeedbackException("too_large",
-                $"The report's text comes to {Size(text)}; at most {Size(limits.MaxBodyBytes)} can be sent. Shorten the description or leave out the log.", retryable: true);
+                $"The report's text comes to {Size(text)}; at most {Size(limits.MaxBodyBytes)} can be sent. Shorten the description or leave out the log.", local: true);
         }
 
         return body;
@@ -513,7 +513,7 @@ public sealed partial class FeedbackClient
         if (files.Count > limits.MaxAttachments)
         {
             throw new FeedbackException("too_large",
-                $"At most {limits.MaxAttachments} files can go at once; this has {files.Count}.", retryable: true);
+                $"At most {limits.MaxAttachments} files can go at once; this has {files.Count}.", local: true);
         }
 
         long total = 0;
@@ -525,7 +525,7 @@ public sealed partial class FeedbackClient
             try { bytes = file.Bytes; }
             catch (FormatException)
             {
-                throw new FeedbackException("bad_request", $"\"{file.Name}\" is damaged and cannot be sent.", retryable: true);
+                throw new FeedbackException("bad_request", $"\"{file.Name}\" is damaged and cannot be sent.", local: true);
             }
 
             var actual = FeedbackAttachment.Sniff(bytes);
@@ -534,7 +534,7 @@ public sealed partial class FeedbackClient
             if (actual is null || actual != file.ContentType)
             {
                 throw new FeedbackException("bad_request",
-                    $"\"{file.Name}\" is not a PNG or JPEG picture or a plain text file.", retryable: true);
+                    $"\"{file.Name}\" is not a PNG or JPEG picture or a plain text file.", local: true);
             }
 
             // The total sums decoded bytes, not base64 length, so MaxAttachmentBytes is about the
@@ -545,7 +545,7 @@ public sealed partial class FeedbackClient
         if (total > limits.MaxAttachmentBytes)
         {
             throw new FeedbackException("too_large",
-                $"The files come to {Size(total)}; at most {Size(limits.MaxAttachmentBytes)} can go at once. Remove one, or send a smaller picture.", retryable: true);
+                $"The files come to {Size(total)}; at most {Size(limits.MaxAttachmentBytes)} can go at once. Remove one, or send a smaller picture.", local: true);
         }
     }
 
@@ -667,13 +667,13 @@ public sealed partial class FeedbackClient
         {
             _log($"feedback: {method.Method} {relative}: no answer within {timeout.TotalSeconds:0} s");
             throw new FeedbackException("network",
-                $"{Server.Host} did not answer within {timeout.TotalSeconds:0} seconds.", retryable: true);
+                $"{Server.Host} did not answer within {timeout.TotalSeconds:0} seconds.", local: true);
         }
         catch (HttpRequestException e)
         {
             _log($"feedback: {method.Method} {relative}: {e.Message}");
             throw new FeedbackException("network",
-                $"{Server.Host} could not be reached ({e.Message}).", retryable: true, inner: e);
+                $"{Server.Host} could not be reached ({e.Message}).", local: true, inner: e);
         }
 
         using (resp)
@@ -731,9 +731,8 @@ public sealed partial class FeedbackClient
             serverTime ??= code == "stale_timestamp" ? resp.Headers.Date : null;
 
             _log($"feedback: {method.Method} {relative} -> {status} {code}: {message}");
-            // Failures the server answered are never retryable; only timeouts and unreachable
-            // hosts are.
-            throw new FeedbackException(code, message, retryable: false, status, retryAfter, serverTime);
+            // Failures the server answered are never local; timeouts and unreachable hosts are.
+            throw new FeedbackException(code, message, local: false, status, retryAfter, serverTime);
         }
     }
 

@@ -77,7 +77,7 @@ public sealed class FeedbackAttachment
     {
         Name = name,
         ContentType = Sniff(bytes) ?? throw new FeedbackException("bad_request",
-            $"\"{name}\" is not a PNG or JPEG picture or a plain text file.", retryable: true),
+            $"\"{name}\" is not a PNG or JPEG picture or a plain text file.", local: true),
         DataBase64 = Convert.ToBase64String(bytes),
     };
 }

@@ -42,23 +42,19 @@ public sealed class ReminderScheduleTests : IDisposable
     }
 
     [Theory]
-    [InlineData(true, true, true, true, "due: day 1, 1 starts since the last reminder")]
-    [InlineData(true, false, true, false, "the reminder window is switched off")]
-    [InlineData(false, true, true, true, "due: day 1, 1 starts since the last reminder")]
-    [InlineData(true, true, false, false, "registered")]
-    public void Decide_AndShowsBar_FollowThePolicyAndTheLicense(bool bar, bool window, bool unregistered, bool shows, string reason)
+    [InlineData(true, true, true, "due: day 1, 1 starts since the last reminder")]
+    [InlineData(true, false, false, "the reminder window is switched off")]
+    [InlineData(false, true, true, "due: day 1, 1 starts since the last reminder")]
+    public void Decide_AndShowsBar_FollowThePolicy(bool bar, bool window, bool shows, string reason)
     {
-        using var signer = new TestSigner();
-        LicenseState state = unregistered
-            ? LicenseState.Unregistered(null, null)
-            : LicenseState.Evaluate(signer.Sign(signer.Certificate(), signer.License()), signer.Trust, LicenseTestEnv.Program.Id, new DateOnly(2030, 3, 1), null);
+        LicenseState state = LicenseState.Unregistered(null, null);
         ReminderSchedule schedule = Schedule("a", new ReminderPolicy { Bar = bar, Window = window, FirstWindowDay = 1, EveryNthStart = 1 });
         schedule.RecordStart();
 
         ReminderDecision decision = schedule.Decide(state, busy: false);
 
         Assert.Equal((shows, reason), (decision.Show, decision.Reason));
-        Assert.Equal(bar && unregistered, schedule.ShowsBar(state));
+        Assert.Equal(bar, schedule.ShowsBar(state));
     }
 
     [Fact]

@@ -1,12 +1,13 @@
 using System.Globalization;
 using System.Windows;
 using System.Windows.Media;
+using BrameMex.OneDriveWatchdog.Engine;
 
 namespace BrameMex.OneDriveWatchdog.Infrastructure;
 
 /// <summary>
-/// The last minute of upload and download speed (MB/s, one value a second) as two lines, newest at
-/// the right, scaled to the highest value shown.
+/// The upload and download speed history (bytes per second, one value a second) as two lines, newest
+/// at the right, scaled to the highest value shown.
 /// </summary>
 public sealed class SpeedGraph : FrameworkElement
 {
@@ -27,12 +28,12 @@ public sealed class SpeedGraph : FrameworkElement
     protected override void OnRender(DrawingContext dc)
     {
         dc.DrawRectangle(Back, null, new Rect(0, 0, ActualWidth, ActualHeight));
-        // At least 1 MB/s high, so a quiet minute is not blown up to fill the graph.
-        double top = Math.Max(1, _up.Concat(_down).DefaultIfEmpty(0).Max());
+        // At least 1 MB/s high, so a quiet stretch is not blown up to fill the graph.
+        double top = Math.Max(1 << 20, _up.Concat(_down).DefaultIfEmpty(0).Max());
         Line(dc, _up, UpPen, top);
         Line(dc, _down, DownPen, top);
         double dpi = VisualTreeHelper.GetDpi(this).PixelsPerDip;
-        dc.DrawText(Label($"{top:0.#} MB/s", Brushes2.Ink2, dpi), new Point(6, 4));
+        dc.DrawText(Label(Words.Speed(top), Brushes2.Ink2, dpi), new Point(6, 4));
         dc.DrawText(Label("↑ up", UpInk, dpi), new Point(6, ActualHeight - 18));
         dc.DrawText(Label("↓ down", Brushes2.Ok, dpi), new Point(50, ActualHeight - 18));
     }

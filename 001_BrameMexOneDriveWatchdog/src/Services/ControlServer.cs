@@ -82,7 +82,7 @@ public sealed class ControlServer : IDisposable
         "updates", "checkupdates", "restartforupdate", "whatsnew",
         "feedback [KIND]", "feedbackstatus", "feedbacksend KIND TITLE",
         "feedbackcheck [full]", "feedbackanswer TICKET TEXT", "feedbackmenu",
-        "link page|privacy", "installcount [yes|no|ask|checkin]", "jobfacts [on|off|send]",
+        "link page|privacy", "installcount [yes|no|ask|checkin]",
         "quiet busy|clear (test copies)", "quit",
     ];
 
