@@ -115,7 +115,7 @@ public static class OneDriveStandIn
         var logs = Path.Combine(root, "logs", accountId);
         var settings = Path.Combine(root, "settings", accountId);
         var scope = Scope(accountId);
-        var files = Walk(folder).Files;
+        var (_, files, refused) = Walk(folder);
         using var ux = Open(Path.Combine(settings, "UxDatabase.db"));
         using var sync = Open(Path.Combine(settings, "SyncEngineDatabase.db"));
         var sent = Rows(ux, "SELECT FilePath, LastUpdatedTimeUTC FROM history_list").ToDictionary(r => r.GetString(0), r => r.GetInt64(1));
@@ -131,6 +131,9 @@ public static class OneDriveStandIn
         if (first)
         {
             log.Add(("Scanner::HandleScanningState", []));
+            // A name it refuses OneDrive can never sync: it counts a stall for each, then records their summary.
+            foreach (var r in refused) log.Add(("StallTracker::IncrementCount", V(Remote(scope, r), StallCode)));
+            if (refused.Count > 0) log.Add(("StallTracker::RecordStallErrorsSummary", V("SyncStall::InvalidName")));
             log.Add(("Realizer::ProcessChanges", V(Mount(scope), (uint)queue.Count)));
             foreach (var f in queue) log.Add(("UploadQueue::AddFileToQueue", V(Id(f), Path.GetFileName(f.Rel))));
             open = queue.LastOrDefault();
@@ -200,7 +203,7 @@ public static class OneDriveStandIn
     /// <summary>Starts the upload when from is 0, sends blocks from..to-1, and says how far it is; returns the bytes sent.</summary>
     private static long Send(List<(string, byte[])> log, string scope, Item f, string id, int from, int to)
     {
-        if (from == 0) log.Add(("Uploader::StartUpload", V(id, (ulong)f.Size, Mount(scope) + "\\" + f.Rel.Replace(Path.DirectorySeparatorChar, '\\'))));
+        if (from == 0) log.Add(("Uploader::StartUpload", V(id, (ulong)f.Size, Remote(scope, f))));
         long moved = 0;
         for (var b = from; b < to; b++)
         {
@@ -284,6 +287,8 @@ public static class OneDriveStandIn
     /// <summary>The account's library id, hex as the log's "%MountPoint%[id]" wants it.</summary>
     private static string Scope(string accountId) => Hash("scope|" + accountId)[..16];
     private static string Mount(string scope) => $"%MountPoint%[{scope}]";
+    /// <summary>The item's path as the log names it: the library's mount point, then the path with backslashes.</summary>
+    private static string Remote(string scope, Item f) => Mount(scope) + "\\" + f.Rel.Replace(Path.DirectorySeparatorChar, '\\');
     private static string Res(string scope, string rel) => scope + "!" + Hash(rel)[..12];
     private static string Parent(string rel) => Path.GetDirectoryName(rel) ?? "";
     private static int Blocks(Item f) => (int)((f.Size + Block - 1) / Block);
@@ -291,6 +296,8 @@ public static class OneDriveStandIn
 
     private const long Block = 10 * 1024 * 1024;
     private const int Step = 20, Preamble = 24;
+    /// <summary>The stand-in's own stall code for a refused name; every refused name stalls with it.</summary>
+    private const uint StallCode = 0x1A;
     private static readonly byte[] Mark = [0xCC, 0xDD, 0xEE, 0xFF];
     private static readonly HashSet<string> Reserved = new(StringComparer.OrdinalIgnoreCase) { "CON", "PRN", "AUX", "NUL" };
 }

@@ -37,7 +37,7 @@ public class CliTests : EngineTest
     }
 
     [Fact]
-    public void Status_json_holds_the_same()
+    public void Status_json_holds_the_same_and_the_refused_names_as_problems_that_cannot_sync()
     {
         var (code, text) = Run("status", "--json");
         Assert.Equal(0, code);
@@ -45,6 +45,13 @@ public class CliTests : EngineTest
         Assert.Equal(("Personal", "Working", true), (a.GetProperty("account").GetString(), a.GetProperty("health").GetString(), a.GetProperty("running").GetBoolean()));
         Assert.Equal("d.txt", a.GetProperty("transfers")[0].GetProperty("name").GetString());
         Assert.Contains(a.GetProperty("recentFeed").EnumerateArray(), f => f.GetString()!.StartsWith("Uploaded a.txt"));
+        Assert.Contains(a.GetProperty("recentFeed").EnumerateArray(), f => f.GetString() == "Cannot sync CON: OneDrive has stopped trying it (code 0x1A)");
+        const string Ends = "the name ends with a space or a dot, which OneDrive refuses";
+        Assert.Equal(
+            [("CON", true, "OneDrive has stopped trying it (code 0x1A)"), ("dot.", true, Ends), ("space ", true, Ends)],
+            a.GetProperty("problems").EnumerateArray()
+                .Select(p => (Path.GetFileName(p.GetProperty("path").GetString()), p.GetProperty("cannotSync").GetBoolean(), p.GetProperty("reason").GetString()))
+                .OrderBy(p => p.Item1, StringComparer.Ordinal));
     }
 
     [Fact]
