@@ -49,13 +49,15 @@ public sealed class AccountMonitor
         // cannot-sync problem is kept in Tidy.
         foreach (var e in _tail.ReadNew(TimeSpan.FromMinutes(75)))
         {
+            // A new process is forgotten before its first entry is applied, so what it starts is kept.
+            if (pid != 0 && e.Pid != pid && e.Pid != 0) { Say(now, FeedLevel.Info, "OneDrive started again (a new process)"); Forget(now); pid = e.Pid; }
             // A single bad entry is logged and skipped so it cannot stop the rest of the batch
             // from being applied.
             try { Apply(e, now); }
             catch (Exception ex) { AppLog.Error("log entry " + e.Function, ex); }
         }
         // Both ids must be nonzero, so the first id seen at start-up is not mistaken for a
-        // restart.
+        // restart. Here only a new process seen in entries that are not applied is left.
         if (pid != 0 && _tail.LastPid != pid && _tail.LastPid != 0)
         {
             Say(now, FeedLevel.Info, "OneDrive started again (a new process)");

@@ -123,11 +123,9 @@ public sealed class MonitorService : IDisposable
     public async Task<(bool ok, string message)> Fix(string what, string why,
         Func<Action<string>, Task<(bool ok, string message)>> work, bool byItself = false)
     {
-        // The check and the set are two separate steps, and the flag is volatile without a lock.
-        // Only one fix should run at a time, so the background loop and a caller should not both
-        // get past this line together.
-        if (_fixing) return (false, "another fix is running");
-        _fixing = true;
+        // The check and the set are one step, so the background loop and a caller cannot both get
+        // past this line together.
+        if (Interlocked.Exchange(ref _fixing, true)) return (false, "another fix is running");
         AppLog.Write($"fix: {what}; {why}; by itself {byItself}");
         (bool ok, string message) result;
         try { result = await work(t => { FixStatus = t; AppLog.Write("fix: " + t); Changed?.Invoke(); }); }

@@ -95,12 +95,17 @@ public sealed class OdlTail
                 Move(next);
                 continue;
             }
+            var before = _offset;
             foreach (var b in Read(file))
                 yield return b;
             // An .aodl file is the one still being written, so reading stops there and resumes at
             // the saved offset next time.
             if (file.Ext == "aodl")
                 break;
+            // A finished file over 64 MB takes more than one read: it is read again until a read
+            // moves no further, and only then left for the next file.
+            if (_offset != before)
+                continue;
             var idx = files.IndexOf(file);
             if (idx + 1 >= files.Count)
                 break;
@@ -141,7 +146,8 @@ public sealed class OdlTail
                 var rest = stream.Length - HeaderSize - _offset;
                 if (rest <= 0) return [];
                 stream.Position = HeaderSize + _offset;
-                // One call reads at most 64 MB; the remainder comes on later calls.
+                // One call reads at most 64 MB; the remainder comes on later calls, at once for a
+                // finished file.
                 buf = new byte[Math.Min(rest, 64_000_000)];
                 var n = stream.ReadAtLeast(buf, buf.Length, throwOnEndOfStream: false);
                 if (n < buf.Length) Array.Resize(ref buf, n);

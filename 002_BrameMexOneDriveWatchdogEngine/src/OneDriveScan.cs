@@ -61,7 +61,9 @@ public static class FolderScan
                             found.Add(new(entry.FullName, "A name that ends with a space or a dot", false));
                         else if (entry.Name.IndexOfAny(['"', '*', ':', '<', '>', '?', '|']) >= 0)
                             found.Add(new(entry.FullName, "A name with a character OneDrive refuses", false));
-                        else if (Reserved.Contains(Path.GetFileNameWithoutExtension(entry.Name)) && entry.Name != "desktop.ini")
+                        // Names such as .lock and desktop.ini are refused whole; the desktop.ini files
+                        // Windows writes are left alone.
+                        else if ((Reserved.Contains(Path.GetFileNameWithoutExtension(entry.Name)) || Reserved.Contains(entry.Name)) && (isFolder || !entry.Name.Equals("desktop.ini", StringComparison.OrdinalIgnoreCase)))
                             found.Add(new(entry.FullName, "A name Windows keeps for itself", false));
                         else if (entry.FullName.Length - root.Length > 400)
                             found.Add(new(entry.FullName, "The path is longer than 400 characters", false));
