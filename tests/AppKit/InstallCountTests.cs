@@ -28,6 +28,14 @@ public class InstallCountTests
             Assert.Equal(1, changed);
             Assert.Matches("^[0-9a-f]{32}$", InstallCount.InstallId);
             Assert.Equal(InstallCount.InstallId, InstallCount.InstallId);
+
+            // Another program holding the file for a moment costs none of the saved keys.
+            var id = InstallCount.InstallId;
+            var held = new FileStream(InstallCount.FilePath, FileMode.Open, FileAccess.Read, FileShare.None);
+            var release = Task.Delay(100).ContinueWith(_ => held.Dispose());
+            InstallCount.NoteCheckIn("test", "1.0");
+            await release;
+            Assert.Equal((true, id, "1.0"), (InstallCount.Answer, InstallCount.InstallId, InstallCount.LastCheckIn("test")?.version));
         }
         finally
         {

@@ -194,7 +194,8 @@ public sealed class FirstStartRun
 
             if (QuestionsWaiting)
             {
-                things.Add("One question above needs your answer.");
+                int waiting = _questions.Count(q => q.Answer is null);
+                things.Add(waiting == 1 ? "One question above needs your answer." : $"{waiting} questions above need your answer.");
             }
 
             return string.Join(" ", things);

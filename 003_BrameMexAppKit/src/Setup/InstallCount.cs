@@ -202,15 +202,21 @@ public static class InstallCount
 
     static JsonObject Read()
     {
-        try
+        for (var tries = 1; ; tries++)
         {
-            // A file holding valid JSON that is not an object is treated like a missing file.
-            if (File.Exists(FilePath) && JsonNode.Parse(File.ReadAllText(FilePath)) is JsonObject o) return o;
+            try
+            {
+                // A file holding valid JSON that is not an object is treated like a missing file.
+                if (File.Exists(FilePath) && JsonNode.Parse(File.ReadAllText(FilePath)) is JsonObject o) return o;
+            }
+            // Another program replacing the file makes a read fail for a moment: it is read again,
+            // so a later Write does not replace the file with only the new keys.
+            catch (IOException) when (tries < 10) { Thread.Sleep(50); continue; }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException) { }
+            // Every other failure gives a fresh empty object, so a later Write replaces a damaged
+            // file with only the new keys.
+            return new();
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException) { }
-        // Every failure gives a fresh empty object, so a later Write replaces a damaged file with
-        // only the new keys.
-        return new();
     }
 
     static void Write(JsonObject o)
