@@ -103,9 +103,11 @@ public sealed class FeedbackOutbox
                     round.Held++;
                     continue;
                 }
-                // State is reread under the claim because another instance may have updated it
-                // since the first read.
+                // State is reread under the claim because another instance may have sent or held the
+                // report since the first read.
                 st = ReadState(id) ?? st;
+                if (st.SentTicket != null) continue;
+                if (st.Held && !includeHeld) { round.Held++; continue; }
                 st.Attempts++;
                 st.LastTried = DateTimeOffset.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
                 // The attempt number travels in the report, which lets StateFromReport recover the

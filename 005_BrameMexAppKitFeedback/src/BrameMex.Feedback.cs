@@ -26,9 +26,8 @@ public static class FeedbackPaths
     /// <summary>Test server, or not.</summary>
     public static bool IsTestServer
     {
-        // Any non-empty value counts, even whitespace, though Resolve treats whitespace as no
-        // override and falls back to the default server.
-        get { var u = Environment.GetEnvironmentVariable(UrlVariable); return u is { Length: > 0 }; }
+        // Whitespace counts as no override, as in Resolve, which then uses the default server.
+        get { var u = Environment.GetEnvironmentVariable(UrlVariable); return !string.IsNullOrWhiteSpace(u); }
     }
 
     /// <summary>The server a report goes to.</summary>
