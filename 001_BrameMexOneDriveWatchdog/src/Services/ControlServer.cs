@@ -37,8 +37,9 @@ public sealed class ControlServer : IDisposable
                     PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
                 await server.WaitForConnectionAsync(_stop.Token);
             }
-            catch (OperationCanceledException) { break; }
-            catch (Exception ex) { AppLog.Error("control pipe", ex); await Task.Delay(1000); continue; }
+            // The instance that got no client is released before the next one is made.
+            catch (OperationCanceledException) { server?.Dispose(); break; }
+            catch (Exception ex) { server?.Dispose(); AppLog.Error("control pipe", ex); await Task.Delay(1000); continue; }
 
             // This is not awaited, so the loop goes straight back to opening the next listener.
             // Each client is served on its own.
@@ -336,9 +337,10 @@ public sealed class ControlServer : IDisposable
         if (win != (System.Windows.Window)_host.Window) { AppHost.OffScreen(win); win.Show(); await Task.Delay(500); }
         else await Task.Delay(100);
 
-        var size = Infrastructure.Snapshot.Save(win, file);
-        // Only the temporary window is closed. The main window stays as it was.
-        if (win != (System.Windows.Window)_host.Window) win.Close();
+        System.Windows.Size size;
+        // Only the temporary window is closed, also when saving fails. The main window stays as it was.
+        try { size = Infrastructure.Snapshot.Save(win, file); }
+        finally { if (win != (System.Windows.Window)_host.Window) win.Close(); }
         return new { ok = true, file, width = size.Width, height = size.Height };
     }
 
