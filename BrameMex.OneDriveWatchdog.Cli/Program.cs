@@ -39,8 +39,7 @@ internal class Program
           var snaps = monitors.Select(m => m.Tick(now ?? DateTime.Now)).ToList();
           foreach (var s in snaps)
           {
-            var t = TimeSpan.FromMinutes(settings.StuckMinutes);
-            s.Health = Health.Judge(s, t, now ?? DateTime.Now);
+            s.Health = Health.Judge(s, TimeSpan.FromMinutes(settings.StuckMinutes), now ?? DateTime.Now);
           }
           if (cmd == "status")
           {
