@@ -165,13 +165,13 @@ internal class Program
         var wanted = args.Where(a => !a.StartsWith('-')).Skip(1).ToList();
         if (wanted.Count == 0)
           wanted = all.SelectMany(a => SyncDb.Mounts(a).Select(m => m.Path).Append(a.Folder)).ToList();
-        var stoppedAt = DateTime.Now;
+        var started = DateTime.Now;
         long progress = 0;
         // The callback keeps only the latest item count for the summary. It is written to stderr
         // so stdout holds only hits.
         foreach (var hit in FolderScan.Run(wanted, (n, p) => progress = n, CancellationToken.None))
           Console.WriteLine($"{hit.Why}: {hit.Path}");
-        Console.Error.WriteLine($"{progress:N0} items in {(DateTime.Now - stoppedAt).TotalSeconds:0} s");
+        Console.Error.WriteLine($"{progress:N0} items in {(DateTime.Now - started).TotalSeconds:0} s");
         return 0;
       }
 
