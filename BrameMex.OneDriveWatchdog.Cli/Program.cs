@@ -209,6 +209,6 @@ internal class Program
   /// skips the two dashes, the name and "=", so "--stuck=20" with name "stuck" yields "20".
   /// Matching is ordinal and case-sensitive.
   /// </summary>
-  internal static string? Arg(string[] a, string name, string? other) =>
-    a.FirstOrDefault(x => x.StartsWith("--" + name + "=", StringComparison.Ordinal))?[(name.Length + 3)..] ?? other;
+  internal static string? Arg(string[] args, string name, string? fallback) =>
+    args.FirstOrDefault(x => x.StartsWith("--" + name + "=", StringComparison.Ordinal))?[(name.Length + 3)..] ?? fallback;
 }
