@@ -151,11 +151,11 @@ public static class InstallCount
     /// <summary>The last check-in for the program: when and at which version, or null before the first one.</summary>
     public static (DateTimeOffset at, string version)? LastCheckIn(string programId)
     {
-        if (Read()["programs"] is not JsonObject programs || programs[programId] is not JsonObject n) return null;
+        if (Read()["programs"] is not JsonObject programs || programs[programId] is not JsonObject entry) return null;
         // A missing or zero time makes the whole check-in count as absent, even when a version is
         // stored.
-        var at = n["at"] is JsonValue valueOrDefault && valueOrDefault.TryGetValue(out long seconds) ? seconds : 0L;
-        string version = n["version"] is JsonValue valueOrDefault2 && valueOrDefault2.TryGetValue(out string v)
+        var at = entry["at"] is JsonValue atValue && atValue.TryGetValue(out long seconds) ? seconds : 0L;
+        string version = entry["version"] is JsonValue versionValue && versionValue.TryGetValue(out string v)
             ? v ?? ""
             : "";
         return at <= 0 ? null : (DateTimeOffset.FromUnixTimeSeconds(at), version);
