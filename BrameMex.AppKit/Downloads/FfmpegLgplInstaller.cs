@@ -95,9 +95,9 @@ public static class FfmpegLgplInstaller {
 		} catch (IOException) { }
 		// The installed folder is looked up again, so the value returned is the same one a later
 		// Installed() call gives.
-		string bin2 = Installed() ?? throw new InvalidDataException("the libraries are not where they were unpacked");
-		status?.Report($"The FFmpeg {Version} libraries are installed in {bin2}.");
-		return bin2;
+		string installedBin = Installed() ?? throw new InvalidDataException("the libraries are not where they were unpacked");
+		status?.Report($"The FFmpeg {Version} libraries are installed in {installedBin}.");
+		return installedBin;
 	}
 
 	#region macOS
