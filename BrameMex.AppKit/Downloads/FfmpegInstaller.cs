@@ -201,10 +201,10 @@ public static partial class FfmpegInstaller {
 	private static async Task<string> InstallMac(IProgress<string>? status, IProgress<DownloadProgress>? progress, CancellationToken ct) {
 		// The folder name has to match the "ffmpeg-*-mac" pattern InstalledMac looks for, and its
 		// version part has to be the pinned MacVersion.
-		string target = Path.Combine(Folder, "ffmpeg-9.0.2-mac");
+		string target = Path.Combine(Folder, $"ffmpeg-{MacVersion}-mac");
 		string exe = Path.Combine(target, "bin", "ffmpeg");
 		if (File.Exists(exe)) {
-			status?.Report("ffmpeg 9.0.2 is already installed.");
+			status?.Report($"ffmpeg {MacVersion} is already installed.");
 			return exe;
 		}
 		string download = Path.Combine(Folder, "download");

@@ -47,7 +47,7 @@ public static class FfmpegLgplInstaller {
 			status?.Report($"The FFmpeg {Version} libraries are already installed.");
 			return installed;
 		}
-		string zip = Path.Combine(Folder, "download", "ffmpeg-n9.0.2-17-g2a571b6068-win64-lgpl-shared-9.0.zip");
+		string zip = Path.Combine(Folder, "download", $"{Build}.zip");
 		status?.Report($"Downloading the FFmpeg {Version} libraries from {Source}...");
 		await Downloader.Download(Url, zip, Sha256, progress, ct);
 		status?.Report("Checksum matches. Unpacking the libraries...");

@@ -81,7 +81,7 @@ public sealed class FirstStartRun
         Program = program;
         _job = job;
         // By default the restart step is not run during a first start.
-        _leaveOut = leaveOut ?? ["update-restart"];
+        _leaveOut = leaveOut ?? [SetupFixAll.RestartAction];
         _job.Checked += OnChecked;
         _job.StepStarted += OnStarted;
         _job.StepEnded += OnEnded;
