@@ -2,7 +2,6 @@ namespace BrameMex.AppKit.Downloads;
 
 using System.Diagnostics;
 using System.IO.Compression;
-using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 

@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Text.Json;
 using BrameMex.AppKit.Downloads;
-using Microsoft.Win32;
 
 namespace BrameMex.AppKit.Setup;
 

@@ -1,6 +1,3 @@
-using System.Runtime.InteropServices;
-using BrameMex.AppKit.Suite;
-
 namespace BrameMex.AppKit.Setup;
 
 /// <summary>Where one row of a first start's progress display stands.</summary>
