@@ -240,34 +240,34 @@ public sealed class LicenseClient
                 return (304, null);
             }
 
-            JsonObject? obj = null;
-            // Any JSON that is not an object, such as an array or a bare string, also leaves obj
+            JsonObject? reply = null;
+            // Any JSON that is not an object, such as an array or a bare string, also leaves reply
             // null, so it is handled like an empty body.
-            try { obj = bytes.Length > 0 ? JsonNode.Parse(bytes) as JsonObject : null; }
+            try { reply = bytes.Length > 0 ? JsonNode.Parse(bytes) as JsonObject : null; }
             catch (JsonException) { /* reported below as a malformed reply */ }
 
             if (status is >= 200 and < 300)
             {
                 // A 2xx whose body is absent or not a JSON object is reported
                 // as a bad reply rather than handed to the callers.
-                if (obj is null)
+                if (reply is null)
                     throw new LicenseException("bad_reply",
                         $"{Server.Host} answered, but not with the license service's reply.", httpStatus: status);
                 _log($"license: {method.Method} {name} -> {status}");
-                return (status, obj);
+                return (status, reply);
             }
 
             // 3xx and anything with no body of its own are not one of the
             // service's replies, and the message says what actually happened.
-            var code = LicenseLocalState.Text(obj?["error"]) ?? (obj is null ? "bad_reply" : "server_error");
-            var message = LicenseLocalState.Text(obj?["message"])
+            var code = LicenseLocalState.Text(reply?["error"]) ?? (reply is null ? "bad_reply" : "server_error");
+            var message = LicenseLocalState.Text(reply?["message"])
                 ?? (status is >= 300 and < 400
                     ? $"{Server.Host} answered with a redirect ({status}), which the license client does not follow."
                     : $"{Server.Host} answered {status} without the license service's reply.");
             // A numeric "retryAfter" in the body overrides the Retry-After header; a header given
             // as a date rather than a delta yields null. For example, a body value of 1.5 gives a
             // 1.5 s wait.
-            var retry = obj?["retryAfter"] is JsonValue v && v.TryGetValue<double>(out var sec)
+            var retry = reply?["retryAfter"] is JsonValue v && v.TryGetValue<double>(out var sec)
                 ? TimeSpan.FromSeconds(sec)
                 : resp.Headers.RetryAfter?.Delta;
             _log($"license: {method.Method} {name} -> {status} {code}");
