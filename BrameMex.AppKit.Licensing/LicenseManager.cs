@@ -168,7 +168,7 @@ public sealed partial class LicenseManager : IDisposable
 
         CheckEmail(email);
         // The consent the user gives by registering, sent with the request.
-        await Client.Register(name, email, InstallId, "BrameMex LLC may keep my name and e-mail address with my license, with a record of the BrameMex programs and installs that use it, to send me the license again when I ask and to show my name in the programs. My e-mail address is used for my license and my feedback, not for advertising.", ct);
+        await Client.Register(name, email, InstallId, LicenseTexts.Consent, ct);
         // The pending attempt is recorded only after the site took the request. A failed request
         // leaves any earlier attempt as it was.
         PendingEmail = email;
