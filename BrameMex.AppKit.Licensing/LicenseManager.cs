@@ -192,10 +192,10 @@ public sealed partial class LicenseManager : IDisposable
     /// <summary>Start over on the e-mail just entered: sends a fresh code.</summary>
     public Task Resend(CancellationToken ct = default)
     {
-        return PendingEmail is { } ps
+        return PendingEmail is { } email
             ? PendingMode == "register"
-                ? StartRegistration(_pendingName ?? "", ps, ct)
-                : StartRestore(ps, ct)
+                ? StartRegistration(_pendingName ?? "", email, ct)
+                : StartRestore(email, ct)
             : throw new LicenseException("no_pending", "Start again: type your e-mail address first.");
     }
 
@@ -307,7 +307,7 @@ public sealed partial class LicenseManager : IDisposable
     {
         // Falls back to the stored file, so a stored file that did not become the license in force
         // can still be copied out.
-        LicenseFile? file = State.File ?? (Store.Load(out _) is { } bytes ? bytes : null);
+        LicenseFile? file = State.File ?? Store.Load(out _);
         if (file is null)
         {
             throw new LicenseException("bad_license", "There is no license on this PC to save.");
