@@ -3,7 +3,7 @@ using Microsoft.Data.Sqlite;
 namespace BrameMex.OneDriveWatchdog.Engine;
 
 /// <summary>
-/// одна строка библиотеки: область, суффикс, имя, путь, адрес, число файлов и байт
+/// One library row: scope, suffix, name, path, web address, and its count of files and bytes.
 /// </summary>
 public sealed record LibraryRow(
     string Scope,
@@ -15,7 +15,7 @@ public sealed record LibraryRow(
     long Bytes);
 
 /// <summary>
-/// файл или папка: имя, папка, состояние, признак проблемы, размер и время изменения
+/// A file or folder: name, folder, state, whether it has a problem, size and time of change.
 /// </summary>
 public sealed record FileRow(
     string Name,

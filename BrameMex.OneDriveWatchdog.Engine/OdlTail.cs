@@ -7,9 +7,9 @@ using System.Text.RegularExpressions;
 namespace BrameMex.OneDriveWatchdog.Engine;
 
 /// <summary>
-/// читает хвост живого лога OneDrive: SyncEngine-*.odl(gz) в каталоге логов,
-/// продолжая с места, где остановилось прошлое чтение;
-/// начальная перемотка — на заданный интервал назад, не больше 160 МБ файлов
+/// Reads the tail of OneDrive's live log, the SyncEngine-*.odl(gz) files in the logs folder,
+/// carrying on from where the last read stopped. The first read rewinds by the given interval,
+/// over no more than 160 MB of files.
 /// </summary>
 public sealed class OdlTail
 {
@@ -20,14 +20,14 @@ public sealed class OdlTail
     }
 
     /// <summary>
-    /// время последней прочитанной записи
+    /// The time of the last entry read.
     /// </summary>
     public DateTime LastEntry { get; private set; }
 
     public int LastPid { get; private set; }
 
     /// <summary>
-    /// есть ли в каталоге хоть один живой лог — без этого «тихо» выглядит как «молчат»
+    /// Whether the folder holds at least one live log. Without it, a quiet log and a missing one look alike.
     /// </summary>
     public bool Found { get; private set; }
 
@@ -163,7 +163,7 @@ public sealed class OdlTail
         while (i + 32 <= buf.Length)
         {
             var span = buf.AsSpan(i);
-            // якорь и заголовок читаются через BinaryPrimitives
+            // The marker and the header are read through BinaryPrimitives.
             if (!span.StartsWith(Mark))
             {
                 var found = span[1..].IndexOf(Mark);
@@ -212,7 +212,7 @@ public sealed class OdlTail
         if (d.Length < skip + 12) return null;
         d = d[skip..];
 
-        // события OneDrive это ПАСКАЛЬНЫЕ строки: u32 длина + байты ASCII, без нуля
+        // OneDrive's event strings are Pascal strings: a u32 length, then ASCII bytes, no trailing zero.
         var nameLen = BinaryPrimitives.ReadUInt32LittleEndian(d);
         if (nameLen > 260 || 4 + nameLen + 8 > (uint)d.Length) return null;
         var name = d.Slice(4, (int)nameLen);
@@ -223,8 +223,8 @@ public sealed class OdlTail
         var func = Encoding.ASCII.GetString(d.Slice(funcOff + 4, (int)funcLen));
 
         var last = func.LastIndexOf("::", StringComparison.Ordinal);
-        // Only the part after the last "::" is matched, so a function set of "Foo" accepts
-        // "Cls::Foo".
+        // Only the part after the last "::" is matched, so a function set of "StartUpload"
+        // accepts "Uploader::StartUpload".
         if (!_functions.Contains(last < 0 ? func : func[(last + 2)..])) return null;
 
         return new OdlBlock(time, pid, Encoding.ASCII.GetString(name), func, d[(funcOff + 4 + (int)funcLen)..].ToArray());
