@@ -90,7 +90,7 @@ public sealed class OdlTail
             {
                 // When the current file has vanished (renamed or compressed), continue with the
                 // first file ordered after it by start time and number.
-                var next = files.FirstOrDefault(f => f.Start > _currentOrder.Item1 || (f.Start == _currentOrder.Item1 && f.Number > _currentOrder.Item2));
+                var next = files.FirstOrDefault(f => f.Start > _currentOrder.Start || (f.Start == _currentOrder.Start && f.Number > _currentOrder.Number));
                 if (next is null) break;
                 Move(next);
                 continue;
@@ -178,7 +178,7 @@ public sealed class OdlTail
                 continue;
             }
             var hdrSize = (int)BinaryPrimitives.ReadUInt16LittleEndian(span[4..]);
-            var filetime = BinaryPrimitives.ReadUInt64LittleEndian(span[8..]);
+            var unixMs = BinaryPrimitives.ReadUInt64LittleEndian(span[8..]);
             var pid = (int)BinaryPrimitives.ReadUInt32LittleEndian(span[16..]);
             var blockSize = BinaryPrimitives.ReadUInt32LittleEndian(span[24..]);
             // An implausible size means this was not a real marker, so skip past it and keep
@@ -188,9 +188,9 @@ public sealed class OdlTail
 
             // The field is treated as Unix milliseconds; values outside this range are skipped but
             // still consumed.
-            if (filetime > 1_000_000_000_000UL && filetime < 9_000_000_000_000UL)
+            if (unixMs > 1_000_000_000_000UL && unixMs < 9_000_000_000_000UL)
             {
-                var time = DateTimeOffset.FromUnixTimeMilliseconds((long)filetime).LocalDateTime;
+                var time = DateTimeOffset.FromUnixTimeMilliseconds((long)unixMs).LocalDateTime;
                 LastEntry = time;
                 LastPid = pid;
                 var data = span.Slice(32, (int)blockSize);
@@ -239,5 +239,5 @@ public sealed class OdlTail
     readonly HashSet<string> _functions;
     string? _current;
     long _offset;
-    (DateTime, int) _currentOrder;
+    (DateTime Start, int Number) _currentOrder;
 }
