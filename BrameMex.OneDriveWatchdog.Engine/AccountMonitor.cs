@@ -83,7 +83,7 @@ public sealed class AccountMonitor
             _diag = d;
         }
 
-        // The previous sample is passed back in, presumably so CPU use can be worked out as a
+        // The previous sample is passed back in so CPU use can be worked out as a
         // difference between two samples.
         Process = OneDriveProcesses.Sample(_tail.LastPid, Process, now);
         DropFinished(now);
@@ -226,7 +226,7 @@ public sealed class AccountMonitor
                     // A delay is kept only between 0 and 24 hours, so a misread value leaves
                     // NextTry unset.
                     if (ms is > 0 and < 86_400_000) b1.NextTry = t.AddMilliseconds(ms);
-                    b1.Note = b1.NextTry is { } n2 ? $"tries again at {n2:h:mm:ss tt}" : "waits";
+                    b1.Note = b1.NextTry is { } next ? $"tries again at {next:h:mm:ss tt}" : "waits";
                     // A file already known to be stalled stays CannotSync with its stall reason,
                     // so a backoff does not downgrade it to a plain wait.
                     if (b1.Path.Length > 0 && _problems.TryGetValue(b1.Path, out var pr) && pr.CannotSync)
@@ -237,17 +237,17 @@ public sealed class AccountMonitor
             case "IncrementCount":
                 if (block.Function.Contains("Stall", StringComparison.Ordinal) && v.Text.Count > 0)
                 {
-                    var path2 = Full(v.T(0));
+                    var stalledPath = Full(v.T(0));
                     var code = OdlValues.U32(v.After(0), 0);
-                    var pr = Problem(path2, t, cannotSync: true);
+                    var pr = Problem(stalledPath, t, cannotSync: true);
                     pr.Code = code;
                     pr.Attempts++;
                     // The readable name is used only once RecordStallErrorsSummary has learned one
                     // for this code; until then an empty string is passed.
-                    pr.Reason = StallReasons.Explain(code, _stallNames.GetValueOrDefault(code) ?? "", path2);
+                    pr.Reason = StallReasons.Explain(code, _stallNames.GetValueOrDefault(code) ?? "", stalledPath);
                     // Paths are compared ignoring case, as they are in the problem dictionary.
-                    foreach (var f in _transfers.Values.Where(x => x.Path.Equals(path2, StringComparison.OrdinalIgnoreCase))) { f.State = TransferState.CannotSync; f.Note = pr.Reason; }
-                    Say(t, FeedLevel.Bad, "Cannot sync " + Path.GetFileName(path2) + ": " + pr.Reason, path2);
+                    foreach (var f in _transfers.Values.Where(x => x.Path.Equals(stalledPath, StringComparison.OrdinalIgnoreCase))) { f.State = TransferState.CannotSync; f.Note = pr.Reason; }
+                    Say(t, FeedLevel.Bad, "Cannot sync " + Path.GetFileName(stalledPath) + ": " + pr.Reason, stalledPath);
                 }
                 break;
 
@@ -355,11 +355,11 @@ public sealed class AccountMonitor
                 // A first value of 1 means the file is free again, so a problem that only waited for it clears.
                 if (v.Text.Count > 0)
                 {
-                    var up = Full(v.T(0));
+                    var checkedPath = Full(v.T(0));
                     var after = v.After(0);
                     // A cannot-sync problem is never cleared by this; only a plain wait-for-file
                     // problem is.
-                    if (after is { Length: >= 1 } && after[0] == 1 && _problems.TryGetValue(up, out var ur) && !ur.CannotSync) _problems.Remove(up);
+                    if (after is { Length: >= 1 } && after[0] == 1 && _problems.TryGetValue(checkedPath, out var ur) && !ur.CannotSync) _problems.Remove(checkedPath);
                 }
                 break;
 
@@ -586,7 +586,7 @@ public sealed class AccountMonitor
     private AccountSnapshot Snapshot(DateTime now)
     {
         var (up, down) = Speeds(now);
-        var s = new AccountSnapshot
+        return new AccountSnapshot
         {
             Account = Account,
             At = now,
@@ -623,7 +623,6 @@ public sealed class AccountMonitor
             Activity = now - _activityAt < TimeSpan.FromMinutes(6) ? _activity : "",
             LocalChangesLeft = _localChanges,
         };
-        return s;
     }
 
     /// <summary>
