@@ -44,7 +44,7 @@ namespace BrameMex.OneDriveWatchdog.Engine
             // Idle is measured from the latest of last progress and the oldest pending item, so
             // work that only just arrived is not blamed for earlier silence. With nothing pending
             // this is now, and idle is zero.
-            DateTime lighthouse = new[]
+            DateTime oldestPending = new[]
                 {
                     queued.Select(t => (DateTime?)t.Since).Concat(moving.Select(t => (DateTime?)t.Since)),
                     waiting.Where(t => t.NextTry is null || t.NextTry < now).Select(t => (DateTime?)(t.NextTry ?? t.Since)),
@@ -52,7 +52,7 @@ namespace BrameMex.OneDriveWatchdog.Engine
                 .SelectMany(c => c)
                 .DefaultIfEmpty(now)
                 .Min()!.Value;
-            TimeSpan idle = now - (s.LastProgress > lighthouse ? s.LastProgress : lighthouse);
+            TimeSpan idle = now - (s.LastProgress > oldestPending ? s.LastProgress : oldestPending);
 
             // While Microsoft is waiting an account out there is nothing to restart.
             bool throttled = s.ThrottledUntil is { } until && until > now;

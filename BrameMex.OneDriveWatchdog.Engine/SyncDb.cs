@@ -297,7 +297,7 @@ public static class SyncDb
             var i = scope.IndexOf('+'); // key is the part after '+'
             var key = i > 0 ? scope[(i + 1)..] : "0";
             // The first row per suffix wins, unless it had no path and a later one does.
-            if (!mounts.TryGetValue(key, out var ex) || (ex.Path == "" && path != ""))
+            if (!mounts.TryGetValue(key, out var known) || (known.Path == "" && path != ""))
                 mounts[key] = (scope, path, url);
         }
         foreach (var r in Rows(c,
