@@ -8,9 +8,9 @@ namespace BrameMex.OneDriveWatchdog.Engine;
 /// <remarks>
 /// <para>A transfer without a <see cref="Size"/> is shown as a thin strip, not a bar that is
 /// 0 % full. That is deliberate: *"No size known yet"* and *"0 % done"* must not look the same.</para>
-/// <para>A <see cref="State"/> other than <see cref="TransferState.Running"/> is not an
+/// <para>A <see cref="State"/> other than <see cref="TransferState.Moving"/> is not an
 /// assumption but an observation: no new log line for <see cref="Path"/> within
-/// <c>StuckAfterMinutes</c> → stuck; a 401/403 in the transfer's context → awaiting approval.</para>
+/// <c>StuckMinutes</c> → stuck; a 401/403 in the transfer's context → awaiting approval.</para>
 /// </remarks>
 public sealed class Transfer
 {
@@ -98,7 +98,7 @@ public sealed record FeedLine( DateTime Time, FeedLevel Level, string Text, stri
 /// whole thread-safety — the GUI holds one worker's snapshot and keeps it consistent even
 /// while the next is already being built.</para>
 /// <para><b>The only sanctioned read access for the GUI.</b> It sees only what
-/// <see cref="Snapshot.Of"/> deliberately includes. The GUI does not parse the log and does
+/// <see cref="AccountMonitor"/> deliberately includes. The GUI does not parse the log and does
 /// not read <c>SyncDiagnostics.db</c>; it does not know that either exists.</para>
 /// </remarks>
 public sealed class AccountSnapshot

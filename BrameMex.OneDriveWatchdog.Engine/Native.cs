@@ -9,7 +9,7 @@ namespace BrameMex.OneDriveWatchdog.Engine;
 /// <summary>A folder OneDrive can neither sync nor hold nor give back: a symbolic link or a folder junction.</summary>
 public static class LinkInfo
 {
-    /// <summary>IO_REPARSE_TAG_SYMLINK. Not in .NET's enum, which is why this cannot be tidied up by deleting a constant.</summary>
+    /// <summary>IO_REPARSE_TAG_SYMLINK, which .NET has no name for.</summary>
     public const uint Symlink = 0xA000000C;
     /// <summary>IO_REPARSE_TAG_MOUNT_POINT, the junction.</summary>
     public const uint Junction = 0xA0000003;
