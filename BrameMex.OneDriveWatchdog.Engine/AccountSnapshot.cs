@@ -1,5 +1,3 @@
-using System.Diagnostics;
-
 namespace BrameMex.OneDriveWatchdog.Engine;
 
 /// <summary>

@@ -1,5 +1,3 @@
-using Microsoft.Data.Sqlite;
-
 namespace BrameMex.OneDriveWatchdog.Engine;
 
 /// <summary>

@@ -1,5 +1,3 @@
-using Microsoft.Data.Sqlite;
-
 namespace BrameMex.OneDriveWatchdog.Engine;
 
 /// <summary>One operation row. Length bytes are kept as a signed long.</summary>
