@@ -34,8 +34,8 @@ public static class InstallCheckIn
                     LastResult = "not due";
                     return;
                 }
-                var (os, arch, ite) = InstallCount.System();
-                await client.CheckIn(InstallCount.InstallId, os, arch, ite,
+                var (os, osVersion, arch) = InstallCount.System();
+                await client.CheckIn(InstallCount.InstallId, os, osVersion, arch,
                     forget: false, ct);
                 // The check-in is recorded only after the server call succeeded, so a failure is
                 // tried again at the next start.
@@ -45,8 +45,8 @@ public static class InstallCheckIn
                 // A refusal is sent only when a count was recorded earlier; clearing the record
                 // means it is sent once.
                 if (last is not null) {
-                    var (os, arch, ite) = InstallCount.System();
-                    await client.CheckIn(InstallCount.InstallId, os, arch, ite,
+                    var (os, osVersion, arch) = InstallCount.System();
+                    await client.CheckIn(InstallCount.InstallId, os, osVersion, arch,
                         forget: true, ct);
                     InstallCount.NoteCheckIn(id, null);
                     LastResult = "count removed";
