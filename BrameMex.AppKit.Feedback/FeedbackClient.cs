@@ -647,9 +647,9 @@ public sealed partial class FeedbackClient
             var timestamp = Timestamp(
                 identity.ClientId + " " + method.Method + " " + path + " " + FeedbackSigner.BodyHash(body));
 
-            req.Headers.Add("X-BrameMex-Client", identity.ClientId);
-            req.Headers.Add("X-BrameMex-Timestamp", timestamp.ToString(CultureInfo.InvariantCulture));
-            req.Headers.Add("X-BrameMex-Signature",
+            req.Headers.Add(FeedbackSigner.ClientHeader, identity.ClientId);
+            req.Headers.Add(FeedbackSigner.TimestampHeader, timestamp.ToString(CultureInfo.InvariantCulture));
+            req.Headers.Add(FeedbackSigner.SignatureHeader,
                 FeedbackSigner.Sign(identity.ClientSecret, method.Method, path, timestamp, body));
         }
 
