@@ -448,7 +448,7 @@ public sealed partial class FeedbackClient
         }, FeedbackJson.Options);
 
         // Judged on the text alone: the files' encoded lengths are taken off the body.
-        var bodyLength = (long)body.Length - (files.Count == 0
+        var bodyLength = body.Length - (files.Count == 0
             ? 0L
             : files.Sum(a => (long)a.DataBase64.Length));
 
@@ -704,12 +704,12 @@ public sealed partial class FeedbackClient
             }
 
             // A missing, non-string or null error field all come out as server_error.
-            var code = root is { ValueKind: JsonValueKind.Object } e && e.TryGetProperty("error", out var c) && c.ValueKind == JsonValueKind.String
+            var code = root is { ValueKind: JsonValueKind.Object } errorReply && errorReply.TryGetProperty("error", out var c) && c.ValueKind == JsonValueKind.String
                 ? c.GetString() ?? "server_error"
                 : "server_error";
 
             // Redirects come here as 3xx because the shared handler does not follow them.
-            var message = root is { ValueKind: JsonValueKind.Object } o && o.TryGetProperty("message", out var m) && m.ValueKind == JsonValueKind.String
+            var message = root is { ValueKind: JsonValueKind.Object } messageReply && messageReply.TryGetProperty("message", out var m) && m.ValueKind == JsonValueKind.String
                 ? m.GetString() ?? ""
                 : status is >= 300 and < 400
                     ? $"{Server.Host} answered with a redirect ({status}), which the feedback client does not follow."
@@ -718,13 +718,13 @@ public sealed partial class FeedbackClient
             TimeSpan? retryAfter = null;
             // A retryAfter in the body wins over the Retry-After header; only the header's delta
             // form is read, not a date.
-            if (root is { ValueKind: JsonValueKind.Object } e2 && e2.TryGetProperty("retryAfter", out var ra) && ra.TryGetDouble(out var seconds))
+            if (root is { ValueKind: JsonValueKind.Object } retryReply && retryReply.TryGetProperty("retryAfter", out var ra) && ra.TryGetDouble(out var seconds))
                 retryAfter = TimeSpan.FromSeconds(seconds);
             else if (resp.Headers.RetryAfter?.Delta is { } delta)
                 retryAfter = delta;
 
             DateTimeOffset? serverTime = null;
-            if (root is { ValueKind: JsonValueKind.Object } e3 && e3.TryGetProperty("serverTime", out var st))
+            if (root is { ValueKind: JsonValueKind.Object } timeReply && timeReply.TryGetProperty("serverTime", out var st))
                 serverTime = ReadTime(st);
             // The response Date header stands in for serverTime only for stale_timestamp, where
             // the caller needs the server's clock.
