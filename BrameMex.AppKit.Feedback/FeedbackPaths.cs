@@ -27,7 +27,7 @@ public static class FeedbackPaths
     public static bool IsTestServer
     {
         // Whitespace counts as no override, as in Resolve, which then uses the default server.
-        get { var u = Environment.GetEnvironmentVariable(UrlVariable); return !string.IsNullOrWhiteSpace(u); }
+        get { return !string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable(UrlVariable)); }
     }
 
     /// <summary>The server a report goes to.</summary>
@@ -50,9 +50,9 @@ public static class FeedbackPaths
         // so any of them rejects the address.
         if (u.UserInfo.Length > 0 || u.Query.Length > 0 || u.Fragment.Length > 0)
             throw new ArgumentException("the feedback server address may not hold a user name, a query or a fragment: " + url);
-        var loopback = u.Scheme == Uri.UriSchemeHttps
+        var allowed = u.Scheme == Uri.UriSchemeHttps
             || (u.Scheme == Uri.UriSchemeHttp && allowLoopbackHttp && u.Host == "127.0.0.1");
-        if (!loopback) throw new ArgumentException("the feedback server must be an https address (plain http only to 127.0.0.1, for tests): " + url);
+        if (!allowed) throw new ArgumentException("the feedback server must be an https address (plain http only to 127.0.0.1, for tests): " + url);
         return u;
     }
 

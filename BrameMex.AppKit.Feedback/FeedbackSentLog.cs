@@ -79,13 +79,13 @@ public sealed class FeedbackSentLog
     {
         // Waits up to ten seconds for the lock file, retrying every 50 ms; after that the
         // IOException propagates and Add skips recording.
-        var give = DateTime.UtcNow.AddSeconds(10);
+        var until = DateTime.UtcNow.AddSeconds(10);
         while (true)
         {
             // FileShare.None on the lock file is what excludes other writers; the file itself is
             // left in place.
             try { return new FileStream(FilePath + ".lock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
-            catch (IOException) when (DateTime.UtcNow < give) { Thread.Sleep(50); }
+            catch (IOException) when (DateTime.UtcNow < until) { Thread.Sleep(50); }
         }
     }
 }
