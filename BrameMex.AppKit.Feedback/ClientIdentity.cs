@@ -1,6 +1,5 @@
 namespace BrameMex.AppKit.Feedback;
 
-using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;

@@ -1,9 +1,3 @@
-using System.Buffers;
-using System.Net.Http.Headers;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-
 namespace BrameMex.AppKit.Feedback;
 
 /// <summary>The feedback service answered no, or could not be reached. <see cref="Code"/> is the

@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace BrameMex.AppKit.Feedback;
 
 /// <summary>

@@ -1,6 +1,3 @@
-using System.Text.Json;
-using BrameMex.AppKit.Updates;
-
 namespace BrameMex.AppKit.Feedback;
 
 /// <summary>

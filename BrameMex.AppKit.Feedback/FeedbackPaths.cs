@@ -1,10 +1,3 @@
-using System.Buffers;
-using System.Diagnostics;
-using System.Net.Http.Headers;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-
 namespace BrameMex.AppKit.Feedback;
 
 /// <summary>The files this client keeps, and where the test server is, or is not.</summary>

@@ -1,5 +1,3 @@
-using BrameMex.AppKit;
-
 namespace BrameMex.AppKit.Feedback;
 
 /// <summary>

@@ -1,7 +1,3 @@
-using System.Net.Http.Json;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-
 namespace BrameMex.AppKit.Feedback;
 
 /// <summary>This client's tickets at one server, as last read. <see cref="FullAt"/> records when a
