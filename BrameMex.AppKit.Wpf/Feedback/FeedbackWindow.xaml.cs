@@ -36,13 +36,13 @@ public partial class FeedbackWindow : Window
         _svc = service;
         FeedbackTheme.Prepare(this); // the host's brushes and styles before InitializeComponent
         InitializeComponent();
-        foreach (var kind_ in FeedbackKinds.All)
+        foreach (var listedKind in FeedbackKinds.All)
         {
-            var allowed = _svc.Allows(kind_);
+            var allowed = _svc.Allows(listedKind);
             KindBox.Items.Add(new ComboBoxItem
             {
-                Content = FeedbackKinds.Label(kind_) + (allowed ? "" : " (registered copies)"),
-                Tag = kind_,
+                Content = FeedbackKinds.Label(listedKind) + (allowed ? "" : " (registered copies)"),
+                Tag = listedKind,
                 IsEnabled = allowed
             });
         }
@@ -183,10 +183,10 @@ public partial class FeedbackWindow : Window
     private void Email_Changed(object sender, System.Windows.Controls.TextChangedEventArgs e)
     {
         // the follow up is what the address is for; without one it has nothing to go with
-        var has = EmailBox.Text.Trim().Length > 0;
+        var hasEmail = EmailBox.Text.Trim().Length > 0;
         // Without an address the contact box is unticked and disabled.
-        ContactBox.IsEnabled = has;
-        if (!has)
+        ContactBox.IsEnabled = hasEmail;
+        if (!hasEmail)
             ContactBox.IsChecked = false;
         UpdateHints();
     }
@@ -463,10 +463,10 @@ public partial class FeedbackWindow : Window
             ResultText.Text = "Follow it on its page, or in Feedback, My feedback, where BrameMex's replies appear.";
             // Only an absolute http or https address gets a link. ResultLink_Click checks the same
             // again before opening it.
-            var fitted = Uri.TryCreate(result.Sent.StatusUrl, UriKind.Absolute, out var link) &&
-                         (link.Scheme == Uri.UriSchemeHttps || link.Scheme == Uri.UriSchemeHttp);
-            ResultLinkText.Text = fitted ? $"Open the ticket's page on {link!.Host}" : "";
-            ResultLinkRow.Visibility = fitted ? Visibility.Visible : Visibility.Collapsed;
+            var webLink = Uri.TryCreate(result.Sent.StatusUrl, UriKind.Absolute, out var link) &&
+                          (link.Scheme == Uri.UriSchemeHttps || link.Scheme == Uri.UriSchemeHttp);
+            ResultLinkText.Text = webLink ? $"Open the ticket's page on {link!.Host}" : "";
+            ResultLinkRow.Visibility = webLink ? Visibility.Visible : Visibility.Collapsed;
             CopyTicketButton.Visibility = Visibility.Visible;
         }
         else
