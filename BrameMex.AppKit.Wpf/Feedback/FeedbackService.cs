@@ -355,7 +355,7 @@ public sealed class FeedbackService
                 Log("feedback: " + text);
                 // Sent items are tuples; the ticket is the third element of the last one. With
                 // none sent, the default tuple gives null and Note keeps the earlier ticket.
-                Note(text, round.Sent.LastOrDefault().Item3?.Ticket);
+                Note(text, round.Sent.LastOrDefault().Result?.Ticket);
             }
             return round;
         }

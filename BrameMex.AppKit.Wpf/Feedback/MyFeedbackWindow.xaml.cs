@@ -346,7 +346,7 @@ public partial class MyFeedbackWindow : Window
             var left = limits.MaxAttachmentBytes - row.Files.Sum(f => f.Attachment.ByteCount);
             if (a.ByteCount > left)
             {
-                (string, byte[])? fit = a.ContentType != "text/plain"
+                var fit = a.ContentType != "text/plain"
                     ? FeedbackPictures.Fit(name, bytes, left) : null;
                 if (fit == null)
                 {
@@ -354,7 +354,7 @@ public partial class MyFeedbackWindow : Window
                     return;
                 }
                 // The shrunk copy replaces the file under the name Fit returned.
-                a = FeedbackAttachment.FromBytes(fit.Value.Item1, fit.Value.Item2);
+                a = FeedbackAttachment.FromBytes(fit.Value.Name, fit.Value.Bytes);
             }
             row.Files.Add(new AnswerFileRow(row, a));
             row.AnswerMessage = null;
@@ -380,7 +380,7 @@ public partial class MyFeedbackWindow : Window
             var text = round.Sent.Count switch
             {
                 0 => "Nothing was sent.",
-                1 => $"Sent 1 report ({round.Sent[0].Item3.Ticket}).",
+                1 => $"Sent 1 report ({round.Sent[0].Result.Ticket}).",
                 _ => $"Sent {round.Sent.Count} reports.",
             };
             if (round.StoppedBecause != null) text += " " + round.StoppedBecause;
