@@ -298,8 +298,8 @@ public sealed class FeedbackService
     {
         try
         {
-            var just = Options.LogFile?.Invoke();
-            return just is { Length: > 0 } && File.Exists(just) ? just : null;
+            var path = Options.LogFile?.Invoke();
+            return path is { Length: > 0 } && File.Exists(path) ? path : null;
         }
         catch (Exception) { return null; }
     }
@@ -446,8 +446,8 @@ public sealed class FeedbackService
                 var title = f.Length > 1 && f[1].Length > 0 ? f[1] : "Sent by the test routine";
                 var rep = NewReport(fk, title, "Sent by the test routine through the control pipe.");
                 rep.License = Client.LicenseToOffer()?.File;
-                var ok = await Deliver(rep);
-                return new { sent = ok.IsSent, ok.Sent?.Ticket, ok.Sent?.StatusUrl, saved = ok.IsSaved, error = ok.Error?.Code, message = ok.Error?.Message };
+                var result = await Deliver(rep);
+                return new { sent = result.IsSent, result.Sent?.Ticket, result.Sent?.StatusUrl, saved = result.IsSaved, error = result.Error?.Code, message = result.Error?.Message };
 
             case "jobfacts":
                 var jf = Options.JobFacts ?? throw new InvalidOperationException("this program does not offer job facts");
@@ -457,13 +457,13 @@ public sealed class FeedbackService
                 if (jarg == "send")                                        // the message goes out now
                 {
                     var sent = await jf.SendNow();
-                    return new { jobFacts = jf.Sharing, jobFactsWaiting = jf.Waiting, status = jf.StatusText, sent = sent, outbox = jf.OutboxFile };
+                    return new { jobFacts = jf.Sharing, jobFactsWaiting = jf.Waiting, status = jf.StatusText, sent, outbox = jf.OutboxFile };
                 }
                 return new { jobFacts = jf.Sharing, jobFactsWaiting = jf.Waiting, status = jf.StatusText, sent = 0, outbox = jf.OutboxFile };
 
             case "installcount":
-                var co = arg.Trim().ToLowerInvariant();
-                switch (co)
+                var choice = arg.Trim().ToLowerInvariant();
+                switch (choice)
                 {
                     case "yes" or "no":
                         InstallCount.SetAnswer(arg.Trim().ToLowerInvariant() == "yes");
@@ -493,13 +493,13 @@ public sealed class FeedbackService
                 // item does gives the same answer, so a test over this pipe sees it.
                 if (Gate is { } guard && !guard.Allows(which))
                     return new { window = guard.ShowLocked(which).Title, locked = true };
-                var owner = which switch
+                var window = which switch
                 {
                     "mine" => (Window)OpenMine(),
                     "privacy" => OpenPrivacy(),
                     _ => Open(which)!,
                 };
-                return new { window = owner.Title };
+                return new { window = window.Title };
 
             case "feedbackcheck":
                 var c = await CheckTickets(arg.Trim().Equals("full", StringComparison.OrdinalIgnoreCase));
