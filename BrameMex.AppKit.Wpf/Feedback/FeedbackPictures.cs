@@ -82,7 +82,7 @@ public static class FeedbackPictures
     {
         // Absolute Viewbox units with no stretch keep the content at its own size, clipped to
         // width by height from the top left.
-        var brush = new VisualBrush(root)
+        return new VisualBrush(root)
         {
             Stretch = Stretch.None,
             AlignmentX = AlignmentX.Left,
@@ -90,7 +90,6 @@ public static class FeedbackPictures
             ViewboxUnits = BrushMappingMode.Absolute,
             Viewbox = new Rect(0, 0, width, height),
         };
-        return brush;
     }
 
     /// <summary>

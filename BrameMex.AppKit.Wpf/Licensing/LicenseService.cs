@@ -306,7 +306,7 @@ public sealed class LicenseService : IFeedbackGate, IDisposable
         var state = State;
         var info = Manager.Reminder.Info();
         var decision = Manager.Reminder.Decide(state, Busy());
-        var describe = new Dictionary<string, object?>
+        return new Dictionary<string, object?>
         {
             ["tier"] = state.Tier.ToString().ToLowerInvariant(),
             ["registered"] = state.IsRegistered,
@@ -342,7 +342,6 @@ public sealed class LicenseService : IFeedbackGate, IDisposable
                 ["window"] = decision.Reason,
             },
         };
-        return describe;
     }
 
     // ----- diagnostic commands ----------------------------------------------------

@@ -72,7 +72,7 @@ public partial class LicenseWindow : Window
 				? ". The supporter features last until " + u.ToString("yyyy-MM-dd") + "." : "."),
 			LicenseTier.Registered when s.SupporterEnded =>
 				"Registered. The supporter features ended on " +
-				"" + lic.SupporterUntil?.ToString("yyyy-MM-dd") + "; everything else stays.",
+				lic.SupporterUntil?.ToString("yyyy-MM-dd") + "; everything else stays.",
 			LicenseTier.Registered =>
 				s.Label == "Registered" ? "Registered: no reminder, and the whole Feedback menu." : s.Label,
 			_ =>
