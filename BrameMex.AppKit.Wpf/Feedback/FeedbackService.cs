@@ -79,7 +79,7 @@ public sealed class FeedbackService
         // TicketsChanged is raised from CheckTickets, which may run on a pool thread at start, so
         // the titles are rebuilt on the dispatcher. Each call to AttachMenu adds one more handler.
         TicketsChanged += (_, _) =>
-            Application.Current?.Dispatcher.BeginInvoke((Action)RefreshMenus);
+            Application.Current?.Dispatcher.BeginInvoke(RefreshMenus);
         RefreshMenus();
         AddCountItem(feedbackMenu);
     }
