@@ -48,7 +48,7 @@ public sealed class MainViewModel : ObservableObject
     public AccountSnapshot? Now =>
         _host.Monitor.Latest.FirstOrDefault(s => s.Account.Id == _selected?.Account.Id);
 
-    private Brush _verdictBrush = Brushes2.Ink2;
+    private Brush _verdictBrush = Palette.Ink2;
     public Brush VerdictBrush { get => _verdictBrush; private set => Set(ref _verdictBrush, value); }
     private string _headline = "Looking";
     public string VerdictHeadline { get => _headline; private set => Set(ref _headline, value); }
@@ -144,7 +144,7 @@ public sealed class MainViewModel : ObservableObject
     private void ShowVerdict(AccountSnapshot n)
     {
         var h = n.Health;
-        VerdictBrush = Brushes2.For(h.State);
+        VerdictBrush = Palette.For(h.State);
         VerdictHeadline = h.Headline;
         VerdictDetail = h.Detail;
         ShowStartButton = h.State == HealthState.NotRunning;
@@ -310,7 +310,7 @@ public sealed class MainViewModel : ObservableObject
             // The time up front, because without it the list says what happened
             // but not when.
             Feed.Insert(0, new FeedVm(l.Time.ToString("h:mm:ss tt"), l.Text, l.Path,
-                Brushes2.For(l.Level)));
+                Palette.For(l.Level)));
         }
         // The visible feed is capped at 300 lines, and the oldest lines are dropped from the
         // bottom.

@@ -9,7 +9,7 @@ public sealed class AccountVm : ObservableObject
 {
     private string _headline = "";
     private string _speed = "";
-    private Brush _brush = Brushes2.Ink2;
+    private Brush _brush = Palette.Ink2;
     /// <summary>
     /// -1 is no real state, so the first Show always sets the brush.
     /// </summary>
@@ -31,7 +31,7 @@ public sealed class AccountVm : ObservableObject
         SpeedText = s.UpSpeed + s.DownSpeed > 1
             ? "up " + Words.Speed(s.UpSpeed) + "   down " + Words.Speed(s.DownSpeed)
             : (s.Running ? "no traffic" : "not running");
-        if (_state != s.Health.State) { _state = s.Health.State; Brush = Brushes2.For(_state); }
+        if (_state != s.Health.State) { _state = s.Health.State; Brush = Palette.For(_state); }
     }
 }
 

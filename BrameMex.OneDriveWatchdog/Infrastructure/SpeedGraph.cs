@@ -15,7 +15,7 @@ public sealed class SpeedGraph : FrameworkElement
     private static readonly Brush Back = Frozen(new SolidColorBrush(Color.FromRgb(15, 19, 24)));
     private static readonly Brush UpInk = Frozen(new SolidColorBrush(Color.FromRgb(77, 163, 255)));
     private static readonly Pen UpPen = Frozen(new Pen(UpInk, 1.5));
-    private static readonly Pen DownPen = Frozen(new Pen(Brushes2.Ok, 1.5));
+    private static readonly Pen DownPen = Frozen(new Pen(Palette.Ok, 1.5));
     private double[] _up = [], _down = [];
 
     public void Show(double[] up, double[] down)
@@ -33,9 +33,9 @@ public sealed class SpeedGraph : FrameworkElement
         Line(dc, _up, UpPen, top);
         Line(dc, _down, DownPen, top);
         double dpi = VisualTreeHelper.GetDpi(this).PixelsPerDip;
-        dc.DrawText(Label(Words.Speed(top), Brushes2.Ink2, dpi), new Point(6, 4));
+        dc.DrawText(Label(Words.Speed(top), Palette.Ink2, dpi), new Point(6, 4));
         dc.DrawText(Label("↑ up", UpInk, dpi), new Point(6, ActualHeight - 18));
-        dc.DrawText(Label("↓ down", Brushes2.Ok, dpi), new Point(50, ActualHeight - 18));
+        dc.DrawText(Label("↓ down", Palette.Ok, dpi), new Point(50, ActualHeight - 18));
     }
 
     private void Line(DrawingContext dc, double[] values, Pen pen, double top)

@@ -5,7 +5,7 @@ using BrameMex.OneDriveWatchdog.Services;
 namespace BrameMex.OneDriveWatchdog;
 
 /// <summary>The off-white inks, success green, warning amber and error red.</summary>
-public static class Brushes2
+public static class Palette
 {
     private static Brush Make(string hex)
     {
