@@ -1,11 +1,3 @@
-using System;
-using System.IO;
-using System.IO.Pipes;
-
-using System.Windows;
-
-using System.Windows.Interop;
-
 using BrameMex.OneDriveWatchdog.Engine;
 
 namespace BrameMex.OneDriveWatchdog;
@@ -19,7 +11,3 @@ public sealed record LibraryVm(LibraryRow Row, string Name, string Path, string 
     /// </summary>
     public override string ToString() => Name;
 }
-/// <summary>
-/// ForText is the throttle duration already formatted for display.
-/// </summary>
-public sealed record ThrottleVm(DateTime Start, string ForText, string Reason);
