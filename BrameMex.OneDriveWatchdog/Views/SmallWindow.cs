@@ -2,10 +2,6 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
-using System.Windows.Media.Animation;
-using System.Windows.Threading;
-using BrameMex.AppKit;
-using BrameMex.OneDriveWatchdog.Infrastructure;
 
 namespace BrameMex.OneDriveWatchdog.Views;
 
