@@ -279,9 +279,9 @@ public sealed class MainViewModel : ObservableObject
             }
         }
 
-        var n2 = list.Count(t => t.State != TransferState.Done);
+        var unfinished = list.Count(t => t.State != TransferState.Done);
         // When the 200-row cap is reached, the title says "the first 200" instead of a count.
-        TransfersTitle = n2 == 0 ? "Files on their way" : $"Files on their way ({(list.Count >= 200 ? "the first 200" : n2.ToString("N0"))})";
+        TransfersTitle = unfinished == 0 ? "Files on their way" : $"Files on their way ({(list.Count >= 200 ? "the first 200" : unfinished.ToString("N0"))})";
         TransfersEmpty = list.Count > 0 ? "" : n.Running ? "Nothing is waiting to move" : "OneDrive is not running";
     }
 
@@ -301,10 +301,10 @@ public sealed class MainViewModel : ObservableObject
         }
         // New lines are FeedCount minus those already seen, but never more than the snapshot
         // holds. With 900 seen, FeedCount 1000 and 50 held, only 50 can be shown.
-        var n2 = (int)Math.Min(n.FeedCount - _feedSeen, n.Feed.Count);
+        var fresh = (int)Math.Min(n.FeedCount - _feedSeen, n.Feed.Count);
         // The new lines are taken from the front of n.Feed, so it is ordered newest first.
         // Inserting from the back to the front at index 0 keeps that order at the top of the list.
-        for (var i = n2 - 1; i >= 0; i--)
+        for (var i = fresh - 1; i >= 0; i--)
         {
             var l = n.Feed[i];
             // The time up front, because without it the list says what happened
@@ -518,7 +518,7 @@ public sealed class MainViewModel : ObservableObject
         }
     }
 
-    private BrameMex.OneDriveWatchdog.Engine.DbSummary? _summary;
+    private DbSummary? _summary;
     private string _summaryAccount = "";
 
     // ---- updates ----

@@ -462,9 +462,9 @@ public partial class MainWindow : Window
         // When an update is ready, no message is shown; the "Restart to update" bar shows instead.
         if (!_host.UpdateReady)
         {
-            var e2 = _host.Updater.Error;
-            Tell("Check for updates", e2 is { Length: > 0 }
-                ? "The check did not work: " + e2
+            var error = _host.Updater.Error;
+            Tell("Check for updates", error is { Length: > 0 }
+                ? "The check did not work: " + error
                 : "OneDrive Watchdog by BrameMex " + MonitorInfo.Version + " is the newest version.");
         }
     }

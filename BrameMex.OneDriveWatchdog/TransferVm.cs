@@ -6,11 +6,11 @@ namespace BrameMex.OneDriveWatchdog;
 public sealed class TransferVm : ObservableObject
 {
     private double _percent;
-    private bool _has;
+    private bool _hasPercent;
     private string _state = "";
     private string _size = "";
     private string _speed = "";
-    private string _pct = "";
+    private string _percentText = "";
     private string _name = "";
     private string _folder = "";
 
@@ -30,9 +30,9 @@ public sealed class TransferVm : ObservableObject
     public string State { get => _state; private set => Set(ref _state, value); }
     public string Size { get => _size; private set => Set(ref _size, value); }
     public string Speed { get => _speed; private set => Set(ref _speed, value); }
-    public string PercentText { get => _pct; private set => Set(ref _pct, value); }
+    public string PercentText { get => _percentText; private set => Set(ref _percentText, value); }
     public double Percent { get => _percent; private set => Set(ref _percent, value); }
-    public bool HasPercent { get => _has; private set => Set(ref _has, value); }
+    public bool HasPercent { get => _hasPercent; private set => Set(ref _hasPercent, value); }
 
     public TransferVm Show(Transfer t, DateTime now)
     {

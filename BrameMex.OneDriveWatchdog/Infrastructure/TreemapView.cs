@@ -22,7 +22,7 @@ public sealed class TreemapView : FrameworkElement
     public TreemapView()
     {
         ToolTip = new ToolTip();
-        ToolTipService_Init();
+        SetToolTipDelay();
         ClipToBounds = true;
         Cursor = System.Windows.Input.Cursors.Hand;
     }
@@ -30,7 +30,7 @@ public sealed class TreemapView : FrameworkElement
     public event Action<FolderNode>? Opened;
     public FolderNode? Node => _node;
 
-    private void ToolTipService_Init() => ToolTipService.SetInitialShowDelay(this, 200);
+    private void SetToolTipDelay() => ToolTipService.SetInitialShowDelay(this, 200);
 
     public void Show(FolderNode n)
     {

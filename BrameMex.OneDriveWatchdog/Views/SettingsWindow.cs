@@ -15,16 +15,16 @@ public sealed class SettingsWindow : SmallWindow
         StackPanel p = new() { Margin = new Thickness(22, 18, 22, 18) };
         p.Children.Add(Text("When OneDrive is stuck", 15, "Ink", 0, true));
         p.Children.Add(Text("Stuck means: files wait that could move, the server has not told OneDrive to wait, and nothing has moved for the time below; or OneDrive has written nothing to its own log for that long.", 12, "Ink2", 4));
-        ComboBox minutes = td("Call it stuck after", "minutes", [5, 10, 15, 20, 30, 45, 60], s.StuckMinutes, 0);
-        CheckBox auto = tc("Restart OneDrive by itself when it is stuck. Never while a game or another full-screen program runs. No file is lost.", s.AutoRestart);
+        ComboBox minutes = choice("Call it stuck after", "minutes", [5, 10, 15, 20, 30, 45, 60], s.StuckMinutes, 0);
+        CheckBox auto = check("Restart OneDrive by itself when it is stuck. Never while a game or another full-screen program runs. No file is lost.", s.AutoRestart);
         // The left margin of 26 indents the limit under the auto-restart box it belongs to.
-        ComboBox gap = td("At most once every", "minutes", [30, 60, 120, 240, 480, 1440], s.RestartGapMinutes, 26);
-        CheckBox crash = tc("Start OneDrive again when it ends by itself (a crash). Leave this off if you sometimes close OneDrive on purpose.", s.StartAfterCrash);
+        ComboBox gap = choice("At most once every", "minutes", [30, 60, 120, 240, 480, 1440], s.RestartGapMinutes, 26);
+        CheckBox crash = check("Start OneDrive again when it ends by itself (a crash). Leave this off if you sometimes close OneDrive on purpose.", s.StartAfterCrash);
         p.Children.Add(Text("The program", 15, "Ink", 18, true));
-        CheckBox balloons = tc("Show a Windows notification when OneDrive gets stuck or is restarted. Never while a full-screen program runs. Left off, only the icon's colour changes.", s.ShowBalloons);
+        CheckBox balloons = check("Show a Windows notification when OneDrive gets stuck or is restarted. Never while a full-screen program runs. Left off, only the icon's colour changes.", s.ShowBalloons);
         // In test mode the startup switch is neither read nor changed.
-        CheckBox start = tc("Start with Windows (in the tray, without a window)", !AppHost.TestMode && StartWithWindows.IsOn(), 10, !AppHost.TestMode);
-        CheckBox updates = tc("Install updates from www.bramemex.org by itself, when this window is closed and no full-screen program runs", s.InstallUpdatesBySelf);
+        CheckBox start = check("Start with Windows (in the tray, without a window)", !AppHost.TestMode && StartWithWindows.IsOn(), 10, !AppHost.TestMode);
+        CheckBox updates = check("Install updates from www.bramemex.org by itself, when this window is closed and no full-screen program runs", s.InstallUpdatesBySelf);
         Button cancel = Push("Cancel", false, Close);
         cancel.IsCancel = true;
         p.Children.Add(Row(Push("Save", true, save), cancel));
@@ -32,7 +32,7 @@ public sealed class SettingsWindow : SmallWindow
 
         // A label, a choice of values and a unit on one line. A saved value
         // outside the list keeps its value and shows as one more choice.
-        ComboBox td(string before, string after, int[] values, int now, double left)
+        ComboBox choice(string before, string after, int[] values, int now, double left)
         {
             StackPanel row = new() { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(left, 8, 0, 0) };
             // The saved value is added, duplicates dropped and the list sorted, so a hand-edited
@@ -50,7 +50,7 @@ public sealed class SettingsWindow : SmallWindow
         }
 
         // A long line wraps at a fixed width rather than running off the edge.
-        CheckBox tc(string text, bool on, double top = 10, bool enabled = true)
+        CheckBox check(string text, bool on, double top = 10, bool enabled = true)
         {
             CheckBox b = new() { IsChecked = on, Margin = new Thickness(0, top, 0, 0), IsEnabled = enabled, Content = new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, Width = 500 } };
             p.Children.Add(b);
