@@ -324,7 +324,7 @@ public sealed class ControlServer : IDisposable
         // Every target except "main" is a newly created window, and an unknown name throws.
         var win = what switch
         {
-            "main" => (System.Windows.Window)_host.Window,
+            "main" => _host.Window,
             "settings" => new Views.SettingsWindow(_host),
             "about" => new Views.AboutWindow(),
             "setup" => new Views.SetupCheckWindow(_host),
@@ -334,13 +334,13 @@ public sealed class ControlServer : IDisposable
         };
         // Temporary windows are placed off screen and given 500 ms to lay out and render before
         // capture. The main window only needs a brief pause.
-        if (win != (System.Windows.Window)_host.Window) { AppHost.OffScreen(win); win.Show(); await Task.Delay(500); }
+        if (win != _host.Window) { AppHost.OffScreen(win); win.Show(); await Task.Delay(500); }
         else await Task.Delay(100);
 
         System.Windows.Size size;
         // Only the temporary window is closed, also when saving fails. The main window stays as it was.
         try { size = Infrastructure.Snapshot.Save(win, file); }
-        finally { if (win != (System.Windows.Window)_host.Window) win.Close(); }
+        finally { if (win != _host.Window) win.Close(); }
         return new { ok = true, file, width = size.Width, height = size.Height };
     }
 

@@ -22,7 +22,7 @@ public static class SetupCheck
         // not a fresh read.
         IReadOnlyList<AccountSnapshot> accounts = host.Monitor.Latest;
         items.Add(accounts.Count > 0
-            ? new SetupItem("account", SetupGroup.Required, SetupStatus.Ok, "Signed in", string.Join(", ", accounts.Select(s => s.Account.Title!)))
+            ? new SetupItem("account", SetupGroup.Required, SetupStatus.Ok, "Signed in", string.Join(", ", accounts.Select(s => s.Account.Title)))
             : new SetupItem("account", SetupGroup.Required, SetupStatus.Critical, "Signed in", "No OneDrive account is signed in on this PC. Open OneDrive and sign in."));
 
         foreach (AccountSnapshot s in accounts)
@@ -53,7 +53,7 @@ public static class SetupCheck
             // The runtime and Windows checks can fail without the network or the system data they
             // read, so they are grouped inside the try.
             var dotnet = DotNetReleases.Best();
-            items.Add(DotNetReleases.Check(Environment.Version, DateTime.Today, dotnet.Item1, dotnet.Item2,
+            items.Add(DotNetReleases.Check(Environment.Version, DateTime.Today, dotnet.Channels, dotnet.Source,
                 "Windows Update installs it; a restart of this program uses it."));
             items.Add(WindowsChecks.MicrosoftUpdate());
             items.Add(WindowsChecks.Windows(DateTime.Today));

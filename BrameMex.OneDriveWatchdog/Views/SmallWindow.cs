@@ -18,10 +18,9 @@ public abstract class SmallWindow : Window
         // subclass.
         SizeToContent = System.Windows.SizeToContent.Height;
         // The cap follows the screen's work area, so a tall window still fits.
-        System.Windows.Rect area = SystemParameters.WorkArea;
         // Sixty units are held back so the title bar and the buttons stay on screen; on a work
         // area 1040 high the cap is 980.
-        MaxHeight = area.Height - 60;
+        MaxHeight = SystemParameters.WorkArea.Height - 60;
         ResizeMode = ResizeMode.NoResize;
         ShowInTaskbar = false;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
