@@ -65,7 +65,7 @@ public sealed class AppHost : IDisposable
             PrepareWindow = w =>
             {
                 if (w.Owner is null) w.WindowStartupLocation = WindowStartupLocation.CenterScreen;
-                if (TestMode) OffScreen(w);     // a test run must never bring up an entry form on anyone's desk
+                if (TestMode) AppKit.Wpf.TestWindows.Prepare(w);     // a test run must never bring up an entry form on anyone's desk
             },
         });
     }
@@ -119,7 +119,7 @@ public sealed class AppHost : IDisposable
                 Settings.AcceptedTermsAt = at;
                 Settings.Save();
             },
-        }, w => { if (TestMode || Environment.GetEnvironmentVariable("BRAMEMEX_TEST_OFFSCREEN") == "1") OffScreen(w); }))
+        }, w => { if (TestMode || AppKit.Wpf.TestWindows.TestCopy) AppKit.Wpf.TestWindows.Prepare(w); }))
         {
             AppLog.Write("the Terms of Use were not accepted: closing");
             return false;
@@ -248,7 +248,7 @@ public sealed class AppHost : IDisposable
                 Window.Hide();
             };
         }
-        if (TestMode) OffScreen(Window);
+        if (TestMode) AppKit.Wpf.TestWindows.Prepare(Window);
         if (!Window.IsVisible) Window.Show();
         if (!TestMode)
         {
@@ -282,20 +282,6 @@ public sealed class AppHost : IDisposable
         Window!.Dispatcher.BeginInvoke(new Action(() =>
             Window!.Own(new AppKit.Wpf.WhatsNewWindow(MonitorInfo.Version, show))
                 .Show()), System.Windows.Threading.DispatcherPriority.ApplicationIdle);
-    }
-
-    /// <summary>
-    /// A test window takes no focus and shows nothing in the switcher: it
-    /// must not interfere with whatever the tester is doing at their desk.
-    /// </summary>
-    public static void OffScreen(Window w)
-    {
-        w.WindowStartupLocation = WindowStartupLocation.Manual;
-        w.ShowActivated = false;
-        w.ShowInTaskbar = false;
-        // -32000 places the window far outside any usual desktop area.
-        w.Left = -32000;
-        w.Top = -32000;
     }
 
     public void OpenManual() => OpenFile(Path.Combine(AppContext.BaseDirectory, "OneDrive Watchdog by BrameMex Manual.html"));

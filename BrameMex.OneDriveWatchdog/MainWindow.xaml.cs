@@ -175,7 +175,7 @@ public partial class MainWindow : Window
         // the child along with it.
         if (IsVisible) w.Owner = this;
         else w.WindowStartupLocation = WindowStartupLocation.CenterScreen;
-        if (AppHost.TestMode) AppHost.OffScreen(w);
+        if (AppHost.TestMode) TestWindows.Prepare(w);
         return w;
     }
 
@@ -444,7 +444,7 @@ public partial class MainWindow : Window
 
     private void Terms_Click(object sender, RoutedEventArgs e) =>
         TermsGate.ShowFull(this, "OneDrive Watchdog by BrameMex", _host.Settings.AcceptedTermsVersion, _host.Settings.AcceptedTermsAt,
-            w => { if (AppHost.TestMode) AppHost.OffScreen(w); });
+            w => { if (AppHost.TestMode) TestWindows.Prepare(w); });
 
     private void About_Click(object sender, RoutedEventArgs e) => Own(new AboutWindow()).ShowDialog();
     private void RestartUpdate_Click(object sender, RoutedEventArgs e) => _host.RestartForUpdate();

@@ -334,7 +334,7 @@ public sealed class ControlServer : IDisposable
         };
         // Temporary windows are placed off screen and given 500 ms to lay out and render before
         // capture. The main window only needs a brief pause.
-        if (win != _host.Window) { AppHost.OffScreen(win); win.Show(); await Task.Delay(500); }
+        if (win != _host.Window) { BrameMex.AppKit.Wpf.TestWindows.Prepare(win); win.Show(); await Task.Delay(500); }
         else await Task.Delay(100);
 
         System.Windows.Size size;
