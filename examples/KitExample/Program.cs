@@ -1,5 +1,5 @@
 // The kit used from another program: licensing, first start and feedback, called as the kit's own windows
-// (006: LicenseService, FirstStartWindow, FeedbackService) call them. Run it against the stand-ins in stubs/.
+// (BrameMex.AppKit.Wpf: LicenseService, FirstStartWindow, FeedbackService) call them. Run it against the stand-ins in stubs/.
 using BrameMex.AppKit.Feedback;
 using BrameMex.AppKit.Licensing;
 using BrameMex.AppKit.Setup;
