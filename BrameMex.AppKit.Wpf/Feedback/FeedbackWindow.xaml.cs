@@ -11,6 +11,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
 using BrameMex.AppKit.Feedback;
+using BrameMex.AppKit.Wpf.Licensing;
 using static BrameMex.AppKit.Feedback.FeedbackJson;
 
 namespace BrameMex.AppKit.Wpf.Feedback;
@@ -641,19 +642,6 @@ public partial class FeedbackWindow : Window
         ShowProblem(null);
     }
 
-    private bool OnAScreen()
-    {
-        if (!IsVisible || WindowState == WindowState.Minimized)
-            return false;
-        var screens = new System.Windows.Rect(System.Windows.SystemParameters.VirtualScreenLeft,
-            System.Windows.SystemParameters.VirtualScreenTop, System.Windows.SystemParameters.VirtualScreenWidth,
-            System.Windows.SystemParameters.VirtualScreenHeight);
-        // Width and height are kept at least 1, so a window not yet laid out still has a rectangle
-        // to test.
-        return screens.IntersectsWith(new System.Windows.Rect(Left, Top,
-            Math.Max(1, ActualWidth), Math.Max(1, ActualHeight)));
-    }
-
     protected override void OnClosing(CancelEventArgs e)
     {
         base.OnClosing(e);
@@ -670,7 +658,7 @@ public partial class FeedbackWindow : Window
         // The question is only asked when something was written. A window that is minimised or off
         // every screen closes without asking, so no dialog appears where it cannot be seen.
         if (TitleBox.Text.Trim().Length > 0 || BodyBox.Text.Trim().Length > 0)
-            if (OnAScreen() &&
+            if (LicenseTheme.OnAScreen(this) &&
                 System.Windows.MessageBox.Show(this, "Close without sending? What you wrote is not kept.",
                     Title, System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Question,
                     System.Windows.MessageBoxResult.No) != System.Windows.MessageBoxResult.Yes)
