@@ -32,7 +32,7 @@ public class InstallCountTests
             // Another program holding the file for a moment costs none of the saved keys.
             var id = InstallCount.InstallId;
             var held = new FileStream(InstallCount.FilePath, FileMode.Open, FileAccess.Read, FileShare.None);
-            var release = Task.Run(async () => { await Task.Delay(100); held.Dispose(); });
+            var release = Task.Factory.StartNew(() => { Thread.Sleep(100); held.Dispose(); }, TaskCreationOptions.LongRunning);
             InstallCount.NoteCheckIn("test", "1.0");
             await release;
             Assert.Equal((true, id, "1.0"), (InstallCount.Answer, InstallCount.InstallId, InstallCount.LastCheckIn("test")?.version));
